@@ -14,28 +14,6 @@ namespace NationalInstruments.VeriStand.ServerAPI
 {
     #region callback delegates
 
-    internal delegate void DGetChannelsValues(int[] target_indexes, int[] offsets, bool[] readables, out double[] values, out int status, out string status_address);
-    internal delegate void DSetChannelsValues(string[] targets, int[] nameOffset, double[] values, out int status, out string status_address);
-    internal delegate void DSetChannelVectorValues(string target, int id, int rowDim, int colDim, double[] values, out int status, out string status_address);
-    internal delegate void DCreateStimulusTask(out uint task_id, out int status, out string status_address);
-    internal delegate void DDestroyStimulusTask(uint task_id, out int status, out string status_address);
-    internal delegate void DGetStimulusState(out byte state, out int status, out string status_address);
-    internal delegate void DStartStimulusGeneration(uint task_id, string file_path, string base_log_path, uint timeout, bool auto_start, bool stop_on_disconnect, out int status, out string status_address);
-    internal delegate void DStopStimulusGeneration(uint task_id, out int status, out string status_address);
-    internal delegate void DGetStimulusInfo(out string file_path, out int status, out string status_address);
-    internal delegate void DGetStimulusResult(out byte result, out string result_file, out int status, out string status_address);
-    internal delegate void DRestartEngine(string ip, string os, out int status, out string status_address);
-    internal delegate void DDisconnectFromSystem(string password, bool undeploy, out int status, out string status_address);
-    internal delegate void DAsyncDisconnectFromSystem(string password, bool undeploy);
-    internal delegate void DLockRunningConfiguration(string old_password, string new_password, out int status, out string status_address);
-    internal delegate void DConnectToSystem(string file_path, DeployOptions deployOptions, ref int status, ref string status_address);
-    internal delegate void DReconnectToSystem(string target, DeployOptions deployOptions, out int status, out string status_address);
-    internal delegate void DGetUDPInfo(out string address, out ushort port);
-    internal delegate void DDeployUDPChannelStreamSession(int targetIndex, int[] channel_offsets, ulong step, bool multicast, string address, ushort port, byte byteOrder, out int[] data_ids, out int packet_id, out long stream_id, out int status, out string status_address);
-    internal delegate void DUndeployUDPChannelStreamSession(long[] stream_ids, out int status, out string status_address);
-    internal delegate void DGetChannelValues(int[] targetIndexes, int[] offsets, int[] rowDims, int[] colDims, int bufferSizeNeeded, out double[] buffer);
-    internal delegate Error DGetSystemDefinitionMD5Checksum(out string md5);
-    internal delegate Error DDisconnectTarget(string target, bool undeploy);
 
     #endregion
 
@@ -151,7 +129,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
         {
             // Registers under the name "DataServer"; clients locate the service by this name, so
             // renaming it breaks existing connections.
-            return this.RegisterService("DataServer", ServerServiceLocation.LocalService);
+            return this.RegisterService("DataServer", ServerServiceLocation.VeriStandServer);
         }
 
         public Error StopService()

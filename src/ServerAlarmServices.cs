@@ -73,7 +73,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
         /// <returns></returns>
         public Error StartService()
         {            
-            return RegisterService("AlarmServer", ServerServiceLocation.Known);
+            return RegisterService("AlarmServer", ServerServiceLocation.VeriStandServer);
         }
 
         /// <summary>

@@ -45,7 +45,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
         #region BEGIN SERVICE METHODS
         public Error StartService()
         {
-            return base.RegisterService("CalibrationServer", ServerServiceLocation.External);
+            return base.RegisterService("CalibrationServer", ServerServiceLocation.VeriStandServer);
         }
 
         public Error StopService()

@@ -50,7 +50,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
         #region IService Implementation
         public Error StartService()
         {
-            return RegisterService("CalibrationServer2", ServerServiceLocation.Gateway);
+            return RegisterService("CalibrationServer2", ServerServiceLocation.VeriStandServer);
         }
 
         public Error StopService() { return UnRegisterService(); }

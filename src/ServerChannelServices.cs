@@ -239,7 +239,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
 
         public Error StartService()
         {
-            return RegisterService("ChannelServer", ServerServiceLocation.Gateway);
+            return RegisterService("ChannelServer", ServerServiceLocation.VeriStandServer);
         }
 
         public Error StopService() { return UnRegisterService(); }

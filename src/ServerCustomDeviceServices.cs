@@ -29,7 +29,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
         #region IService Implementation
         public Error StartService()
         {
-            return RegisterService("CustomDeviceServer", ServerServiceLocation.Gateway);
+            return RegisterService("CustomDeviceServer", ServerServiceLocation.VeriStandServer);
         }
 
         public Error StopService() { return UnRegisterService(); }

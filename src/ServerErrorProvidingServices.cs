@@ -180,7 +180,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
         /// <returns>Error NoError or the error from registering the service.</returns>
         public Error StartService()
         {
-            Error error = RegisterService("ErrorProvidingServer", Contracts.ServerServiceLocation.ServerLocal);
+            Error error = RegisterService("ErrorProvidingServer", Contracts.ServerServiceLocation.VeriStandServer);
             
             if (!error.IsError)
             {

@@ -49,7 +49,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
 
         public Error StartService()
         {
-            return RegisterService("FaultServer", ServerServiceLocation.Localhost);
+            return RegisterService("FaultServer", ServerServiceLocation.VeriStandServer);
         }
 
         public Error StopService()

@@ -12,7 +12,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
 
         public Error StartService(string serviceNamePostfix)
         {
-            return RegisterService("MdlWrapServer", serviceNamePostfix, Contracts.ServerServiceLocation.HardRealTime);
+            return RegisterService("MdlWrapServer", serviceNamePostfix, Contracts.ServerServiceLocation.VeriStandMdlWrap);
         }
 
         public Error StopService()

@@ -63,7 +63,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
 
         public Error StartService()
         {
-            return RegisterService("ModelServer", ServerServiceLocation.Localhost);
+            return RegisterService("ModelServer", ServerServiceLocation.VeriStandServer);
         }
 
         public Error StopService()

@@ -65,8 +65,8 @@ namespace NationalInstruments.VeriStand.ServerAPI
         public Error StartService()
         {
             // Registered at the Project location, unlike the other services here, which use
-            // Gateway.
-            return RegisterService("ProjectServer", ServerServiceLocation.Project);
+            // the server location.
+            return RegisterService("ProjectServer", ServerServiceLocation.VeriStandProject);
         }
 
         public Error StopService() { return UnRegisterService(); }

@@ -307,7 +307,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
         {
             // The service is registered globally under this fixed name. Clients locate it by that
             // name.
-            return RegisterService("StimulusProfileSessionServer", ServerServiceLocation.GlobalService);
+            return RegisterService("StimulusProfileSessionServer", ServerServiceLocation.VeriStandServer);
         }
         
         /// <summary>

@@ -18,7 +18,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
         private readonly object _synchronize;
         private ServiceHost _host;
         private bool _started;
-        internal ServiceConfiguration _configuration;
+        internal NationalInstruments.VeriStand.Contracts.ServiceConfiguration _configuration;
 
         // Name of the service published to the service locator; empty when nothing was published.
         private string _serviceLocatorServiceName = string.Empty;
@@ -29,7 +29,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
         {
             _started = false;
             _synchronize = new object();
-            _configuration = new ServiceConfiguration();
+            _configuration = new NationalInstruments.VeriStand.Contracts.ServiceConfiguration();
             _configuration.ReadConfiguration();
         }
 
@@ -140,6 +140,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
 
                     foreach (OperationDescription operationDescription in _host.Description.Endpoints[0].Contract.Operations)
                     {
+                        if (operationDescription.Behaviors.Find<DataContractSerializerOperationBehavior>() == null) operationDescription.Behaviors.Add(new DataContractSerializerOperationBehavior(operationDescription));
                         operationDescription.Behaviors.Find<DataContractSerializerOperationBehavior>().MaxItemsInObjectGraph = _configuration.PipeBinding.MaxItemsInObjectGraph;
                     }
 
@@ -167,6 +168,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
 
                     foreach (OperationDescription operationDescription in _host.Description.Endpoints[1].Contract.Operations)
                     {
+                        if (operationDescription.Behaviors.Find<DataContractSerializerOperationBehavior>() == null) operationDescription.Behaviors.Add(new DataContractSerializerOperationBehavior(operationDescription));
                         operationDescription.Behaviors.Find<DataContractSerializerOperationBehavior>().MaxItemsInObjectGraph = _configuration.TcpStreaming.MaxItemsInObjectGraph;
                     }
 

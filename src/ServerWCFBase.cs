@@ -20,7 +20,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
         private object _synchronize;
         private System.Timers.Timer _watchdog;
         protected Dictionary<string, IServiceStatusCallback> Callbacks = new Dictionary<string, IServiceStatusCallback>();
-        internal ServiceConfiguration _configuration;
+        internal NationalInstruments.VeriStand.Contracts.ServiceConfiguration _configuration;
         private string _serviceLocatorServiceName = string.Empty;
         #endregion
 
@@ -28,7 +28,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
         {
             _started = false;
             _synchronize = new object();
-            _configuration = new ServiceConfiguration();
+            _configuration = new NationalInstruments.VeriStand.Contracts.ServiceConfiguration();
             _configuration.ReadConfiguration();
         }
 

@@ -8,7 +8,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, UseSynchronizationContext = false)]
     internal class ServiceServer<T> : IServiceStatusSubscription
       {
-         public ServiceConfiguration ServiceConfiguration { get; set; } = ServiceConfiguration.Singleton;
+         public NationalInstruments.VeriStand.Contracts.ServiceConfiguration ServiceConfiguration { get; set; } = NationalInstruments.VeriStand.Contracts.ServiceConfiguration.Singleton;
          private IServiceServerConnection _connection;
 
          protected ServiceServer()

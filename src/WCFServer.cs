@@ -205,6 +205,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
                         _host.AddServiceEndpoint(typeof(T), pipeBinding, serviceName);
                         foreach (var operation in _host.Description.Endpoints[indexBasePipe].Contract.Operations)
                         {
+                            if (operation.Behaviors.Find<WCF.Description.DataContractSerializerOperationBehavior>() == null) operation.Behaviors.Add(new WCF.Description.DataContractSerializerOperationBehavior(operation));
                             operation.Behaviors.Find<WCF.Description.DataContractSerializerOperationBehavior>()
                                 .MaxItemsInObjectGraph = currentConfiguration.PipeBinding.MaxItemsInObjectGraph;
                         }
@@ -238,6 +239,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
 
                         foreach (var operation in _host.Description.Endpoints[indexBaseTcp].Contract.Operations)
                         {
+                            if (operation.Behaviors.Find<WCF.Description.DataContractSerializerOperationBehavior>() == null) operation.Behaviors.Add(new WCF.Description.DataContractSerializerOperationBehavior(operation));
                             operation.Behaviors.Find<WCF.Description.DataContractSerializerOperationBehavior>()
                                 .MaxItemsInObjectGraph = currentConfiguration.TcpBinding.MaxItemsInObjectGraph;
                         }

@@ -526,7 +526,7 @@ namespace NationalInstruments.VeriStand.ServerAPI.Logging
 
       public Error StartService()
       {
-         return RegisterService("DataLoggingServer", ServerServiceLocation.Workspace);
+         return RegisterService("DataLoggingServer", ServerServiceLocation.VeriStandServer);
       }
 
       public Error StopService()

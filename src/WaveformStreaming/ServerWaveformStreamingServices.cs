@@ -17,7 +17,7 @@ namespace NationalInstruments.VeriStand.ServerAPI.WaveformStreaming
     /// <summary>
     /// The server implementation for waveform streaming services.
     /// </summary>
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
     internal class ServerWaveformStreamingServices : ServiceServer<IWaveformStreamingServices>, IWaveformStreamingServices, IServiceStatusSubscription, IWaveformStreamingServiceCallbacks
     {
         private Dictionary<WaveformStreamSpecification, UInt32> _streamToUses;
@@ -65,7 +65,7 @@ namespace NationalInstruments.VeriStand.ServerAPI.WaveformStreaming
         /// <returns>Error code.</returns>
         public Error StartService()
         {
-            return RegisterService("WaveformStreamingServer", Contracts.ServerServiceLocation.Local);
+            return RegisterService("WaveformStreamingServer", Contracts.ServerServiceLocation.VeriStandServer);
         }
 
         /// <summary>

@@ -1,0 +1,17 @@
+// Stand-in for the vendor's sequence value (absent assembly): the value a real-time sequence returns.
+namespace NationalInstruments.VeriStand.Data
+{
+    using System;
+    using System.Runtime.Serialization;
+    using NationalInstruments.VeriStand.Contracts;
+
+    /// <summary>
+    /// A value returned by a sequence; derived types say which kind.
+    /// </summary>
+    [Serializable]
+    [DataContract]
+    [KnownType(typeof(VoidValue))]
+    public abstract class DataValue
+    {
+    }
+}
