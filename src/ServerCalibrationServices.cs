@@ -163,7 +163,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
                         // whole call, including targets not yet processed.
                         if (info.node.ChannelMetaData.m_isScalable)
                         {
-                            info.node.Node.GetI32Property(ResolvedChannelMetaData.K_VOLT_OFFSET, out offsets[i]);
+                            info.node.ChannelMetaData.m_channelNode.GetI32Property(ResolvedChannelMetaData.K_VOLT_OFFSET, out offsets[i]);
                         }
                         else
                         {

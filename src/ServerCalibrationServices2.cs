@@ -91,7 +91,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
                             // Holds the volt offset index for each channel in the same order as
                             // channelData, because the reply is matched back to channels by
                             // position.
-                            channelNode.node.Node.GetI32Property(ResolvedChannelMetaData.K_VOLT_OFFSET, out offsetIndex[j]);
+                            channelNode.node.ChannelMetaData.m_channelNode.GetI32Property(ResolvedChannelMetaData.K_VOLT_OFFSET, out offsetIndex[j]);
                         }
                         else
                         {
@@ -174,7 +174,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 string channelFile = resolvedNodeData.Node.NodePath;
 
                 // Forward the call to the deployed target
-                error = ESetCalibration2(indexName, channelName, coefficients);
+                error = ESetCalibration2(indexName, channelFile, coefficients);
                 // Subscribers are notified only after the target accepts the change, so clients
                 // never see a calibration that failed.
                 if (error.IsError == false)

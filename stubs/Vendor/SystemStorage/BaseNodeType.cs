@@ -156,12 +156,12 @@ namespace NationalInstruments.VeriStand.SystemStorage
 
         /// <summary>
         /// Path of the node that a Node property refers to: the resolved node's NodePath, or the
-        /// stored text when it does not resolve.
+        /// stored text when it does not resolve; empty when there is no such property.
         /// </summary>
         public bool GetDependentNodeValue(string name, out string path)
         {
             NodeProperty p;
-            path = null;
+            path = string.Empty;
             if (!_properties.TryGetValue(name, out p) || p.Content != PropertyContent.Node)
             {
                 return false;
