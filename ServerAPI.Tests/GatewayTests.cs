@@ -14,15 +14,10 @@ namespace ServerAPI.Tests
     public class GatewayTests
     {
         /// <summary>Records the closing notice of a service.</summary>
-        private class ClosingCallback : IDataServicesCallback
+        private class ClosingCallback : QuietCallback
         {
             public readonly ManualResetEventSlim Closing = new ManualResetEventSlim();
-            public void MaintainServiceConnection() { }
-            public void OnServiceClosing() { Closing.Set(); }
-            public void OnSystemStateChange(byte state) { }
-            public void OnGatewayStatusNotification(string status) { }
-            public void OnGatewayErrorNotification(Error error) { }
-            public void OnTargetStateChange(string target, byte state) { }
+            public override void OnServiceClosing() { Closing.Set(); }
         }
 
         [Fact]
@@ -64,11 +59,12 @@ namespace ServerAPI.Tests
         [Fact]
         public void ASubscribedClientHearsThatTheServiceCloses()
         {
+            // A service whose clients no other test keeps: stopping it drops their sessions.
             var callback = new ClosingCallback();
-            var data = TestGateway.Client<IDataServices2>("DataServer", callback);
-            data.SubscribeServiceClosingEvt();
+            var devices = TestGateway.Client<ICustomDeviceServices>("CustomDeviceServer", callback);
+            devices.SubscribeServiceClosingEvt();
 
-            var service = TestGateway.Instance.Factory.GetIDataServiceCallbacks();
+            var service = TestGateway.Instance.Factory.GetICustomDeviceServiceCallbacks();
             service.StopService();
             try
             {
@@ -76,7 +72,7 @@ namespace ServerAPI.Tests
             }
             finally
             {
-                ServiceConfiguration.Singleton.ServerPortNumber = TestGateway.FirstPort;
+                ServiceConfiguration.Singleton.ServerPortNumber = new Uri(TestGateway.Address("CustomDeviceServer")).Port;
                 service.StartService();
             }
         }

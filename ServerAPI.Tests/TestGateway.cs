@@ -1,19 +1,33 @@
 using System;
 using System.IO;
 using System.ServiceModel;
+using NationalInstruments.VeriStand;
+using NationalInstruments.VeriStand.Contracts;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ServerAPI.Tests
 {
+    /// <summary>A callback for clients that expect no pushes; it serves every status contract.</summary>
+    public class QuietCallback : IDataServicesCallback
+    {
+        public void MaintainServiceConnection() { }
+        public virtual void OnServiceClosing() { }
+        public void OnSystemStateChange(byte state) { }
+        public void OnGatewayStatusNotification(string status) { }
+        public void OnGatewayErrorNotification(Error error) { }
+        public void OnTargetStateChange(string target, byte state) { }
+    }
+
     /// <summary>
     /// The one gateway of the test run (the services are singletons), started in-process with the
     /// example system definition, and the net.tcp clients the tests call it with.
     /// </summary>
     public static class TestGateway
     {
-        public const int FirstPort = 46100;
+        /// <summary>The first of the gateway's ports: the first run of free ports from 46100 on.</summary>
+        private static readonly int FirstPort = FreePorts(46100, 20);
 
         private static readonly Lazy<Gateway.Gateway> _gateway = new Lazy<Gateway.Gateway>(() =>
         {
@@ -23,12 +37,34 @@ namespace ServerAPI.Tests
             {
                 throw new InvalidOperationException(error);
             }
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => gateway.Stop();
+            // The run's clients stay connected to the end, so the services are not closed one by
+            // one (each would wait for its sessions); the process ends at once.
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Gateway.Gateway.Exit(0);
             return gateway;
         });
 
         /// <summary>The started gateway.</summary>
         public static Gateway.Gateway Instance => _gateway.Value;
+
+        private static int FreePorts(int from, int count)
+        {
+            for (int first = from; ; first += count)
+            {
+                try
+                {
+                    for (int port = first; port < first + count; port++)
+                    {
+                        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, port);
+                        listener.Start();
+                        listener.Stop();
+                    }
+                    return first;
+                }
+                catch (System.Net.Sockets.SocketException)
+                {
+                }
+            }
+        }
 
         /// <summary>The path of a file shipped in the gateway's Example folder.</summary>
         public static string ExampleFile(string name)

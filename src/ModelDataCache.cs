@@ -23,8 +23,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
         internal class ModelData
         {
             /// <summary>
-            /// Argument order is cmd, time, status, model; the constructor call passes status
-            /// before time, so the time and status references end up swapped.
+            /// Argument order is cmd, time, status, model.
             /// </summary>
             internal ModelData(BaseNodeType cmd_ref, BaseNodeType time_ref, BaseNodeType status_ref, BaseNodeType model_ref, int model_index)
             {
@@ -136,7 +135,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
                     BaseNodeType mdl_cmd_node = model_alloc.FindNodeMatchGUID(COMMAND, false)[0];
                     BaseNodeType mdl_time_node = model_alloc.FindNodeMatchGUID(TIME, false)[0];
                     BaseNodeType mdl_status_node = model_alloc.FindNodeMatchGUID(STATUS, false)[0];
-                    m_target_data[target.Name].m_models.Add(model.Name, new ModelData(mdl_cmd_node, mdl_status_node, mdl_time_node, model, index++));
+                    m_target_data[target.Name].m_models.Add(model.Name, new ModelData(mdl_cmd_node, mdl_time_node, mdl_status_node, model, index++));
                 }
             }
         }

@@ -554,9 +554,9 @@ namespace NationalInstruments.VeriStand.ServerAPI
             }
 
             // The error from the state lookup is ignored; an unknown name yields state 3, which is
-            // not Online, so the call falls through to reconnect.
+            // not Active, so the call falls through to reconnect.
             GetTargetState(target, out state);
-            if (state == (byte) ClientAPI.TargetState.Online)
+            if (state == (byte) ClientAPI.TargetState.Active)
             {
                 return Error.NoError;
             }
@@ -597,7 +597,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 return new Error(VeriStandGatewayErrors.TargetNotFound, target);
             }
 
-            if (state == ClientAPI.TargetState.Online)
+            if (state == ClientAPI.TargetState.Active)
             {
                 if (this.EDisconnectTarget != null)
                 {
@@ -643,12 +643,11 @@ namespace NationalInstruments.VeriStand.ServerAPI
         }
 
         /// <summary>
-        /// The guard checks the synchronous event, but the asynchronous one is invoked, so this
-        /// throws if only the synchronous handler is subscribed.
+        /// Does nothing when no asynchronous handler is subscribed.
         /// </summary>
         public void AsyncDisconnectFromSystem(string password, bool undeploy)
         {
-            if (this.EDisconnectFromSystem != null)
+            if (this.EAsyncDisconnectFromSystem != null)
             {
                 this.EAsyncDisconnectFromSystem(password, undeploy);
             }

@@ -744,7 +744,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
                     {
                         // Empty lists are left in the dictionary after the last removal, so their
                         // keys are still reported on reconnect.
-                        result = subscribers.Remove(OperationContext.Current.GetCallbackChannel<IAlarmServiceStatusCallback>());
+                        result = CallbackSessions<IAlarmServiceStatusCallback>.RemoveCaller(subscribers);
                     }
                 }
             }

@@ -32,7 +32,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
             public ChannelDetails(string name, int index, int rowDims, int colDims)
             {
                 ChannelName = name;
-                RegisteredClients = new HashSet<Vs.IChannelServiceStatusCallback>();
+                RegisteredClients = new HashSet<Vs.IChannelServiceStatusCallback>(CallbackSessions<Vs.IChannelServiceStatusCallback>.Comparer);
                 // Starts as true so that the first ValueChanged always reports a change and sends
                 // the initial value.
                 _forceRefresh = true;
@@ -256,7 +256,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
             {
                 // Groups the changed values by client so that each client gets a single call
                 // carrying all its channels.
-                Dictionary<IChannelServiceStatusCallback, Dictionary<string, DataArray>> updatedCallbackIndex = new Dictionary<IChannelServiceStatusCallback, Dictionary<string, DataArray>>();
+                Dictionary<IChannelServiceStatusCallback, Dictionary<string, DataArray>> updatedCallbackIndex = new Dictionary<IChannelServiceStatusCallback, Dictionary<string, DataArray>>(CallbackSessions<IChannelServiceStatusCallback>.Comparer);
 
                 // process all the channel registration and un-registration requests
                 while (RegistrationQueue.Count != 0)

@@ -108,14 +108,14 @@ namespace NationalInstruments.VeriStand.ServerAPI
             bool success;
             if (parameter == string.Empty)    // multiple parameters
             {
-                success = _globalSubscribers.Remove(OperationContext.Current.GetCallbackChannel<IModelServiceStatusCallback>());
+                success = CallbackSessions<IModelServiceStatusCallback>.RemoveCaller(_globalSubscribers);
             }
             else    // single parameter
             {
                 TargetNameKey key = new TargetNameKey(target, parameter);
                 // The key is checked first so an unknown target/parameter pair returns the error
                 // below rather than throwing.
-                success = _singleSubscribers.ContainsKey(key) && _singleSubscribers[key].Remove(OperationContext.Current.GetCallbackChannel<IModelServiceStatusCallback>());
+                success = _singleSubscribers.ContainsKey(key) && CallbackSessions<IModelServiceStatusCallback>.RemoveCaller(_singleSubscribers[key]);
             }
             if (success)
             {

@@ -263,7 +263,7 @@ namespace NationalInstruments.VeriStand.ServerAPI.WaveformStreaming
             {
                 UInt32 id = GetWaveformStreamSpecificationID(spec);
                 List<IWaveformStreamingServiceStatusCallback> callbacks;
-                hasSubscriber = copy.TryGetValue(id, out callbacks) && callbacks.Remove(OperationContext.Current.GetCallbackChannel<IWaveformStreamingServiceStatusCallback>());
+                hasSubscriber = copy.TryGetValue(id, out callbacks) && CallbackSessions<IWaveformStreamingServiceStatusCallback>.RemoveCaller(callbacks);
                 if (!hasSubscriber)
                 {
                     break;

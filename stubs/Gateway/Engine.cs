@@ -85,6 +85,9 @@ namespace Gateway
         /// <summary>Raised after channel values of a target changed (the target's index).</summary>
         public event Action<int> ValuesChanged;
 
+        /// <summary>Raised after a target's state was set (the target and its previous state).</summary>
+        public event Action<EngineTarget, TargetState> TargetStateChanged;
+
         /// <summary>Finds a deployed target by name, or null.</summary>
         public EngineTarget FindTarget(string name)
         {
@@ -166,8 +169,10 @@ namespace Gateway
         /// <summary>Sets a target's state and reports it to the data service.</summary>
         public void SetTargetState(EngineTarget target, TargetState state)
         {
+            TargetState previous = target.State;
             target.State = state;
             Factory.GetIDataServiceCallbacks().NotifyTargetStateChange(target.Name, state);
+            TargetStateChanged?.Invoke(target, previous);
         }
 
         /// <summary>Reads a value of a target; a faulted channel reads as its fault value.</summary>

@@ -33,6 +33,9 @@ namespace Gateway
         /// <returns>Null, or what went wrong.</returns>
         public string Start(string systemDefinitionFile, int firstPort)
         {
+            // Mono's WCF listeners each hold a pool thread, and the pool adds threads slowly, which
+            // delays every new client by a second or more.
+            System.Threading.ThreadPool.SetMinThreads(64, 64);
             Engine = new Engine(Factory);
             Wire();
             string error = Engine.Deploy(systemDefinitionFile);
@@ -68,6 +71,9 @@ namespace Gateway
             StartService("DataLoggingServer", port++, logging.StartService, logging.StopService);
             var waveforms = Factory.GetIWaveformStreamingServiceCallbacks();
             StartService("WaveformStreamingServer", port++, waveforms.StartService, waveforms.StopService);
+            Configuration.Singleton.ServerStreamingPortNumber = port;
+            var files = Factory.GetIFileTransferServiceCallbacks();
+            StartService("IFileTransferServer", port++, files.StartService, files.StopService);
             return null;
         }
 
@@ -82,6 +88,21 @@ namespace Gateway
             Addresses.Clear();
             Engine.Dispose();
         }
+
+        /// <summary>
+        /// Ends the process at once. Under Mono the runtime can abort while it shuts down the
+        /// threads its WCF named-pipe listeners leave behind, so a host that has stopped its
+        /// services ends here instead.
+        /// </summary>
+        public static void Exit(int code)
+        {
+            Console.Out.Flush();
+            Console.Error.Flush();
+            _exit(code);
+        }
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        private static extern void _exit(int code);
 
         /// <summary>Subscribes the services' events with the engine's handlers.</summary>
         private void Wire()

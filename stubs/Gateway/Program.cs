@@ -32,6 +32,7 @@ namespace Gateway
             Console.In.ReadLine();
             gateway.Stop();
             Console.WriteLine("Gateway stopped.");
+            Gateway.Exit(0);
             return 0;
         }
     }

@@ -173,6 +173,10 @@ namespace NationalInstruments.VeriStand.Contracts
         [OperationContract]
         Error GetTargetState(string target, out byte state);
 
+        /// <summary>Each target's name, state and operating system.</summary>
+        [OperationContract]
+        Error GetTargetStates(out string[] targets, out ClientAPI.TargetState[] states, out string[] targetOperatingSystems);
+
         /// <summary>MD5 checksum of the deployed system definition.</summary>
         [OperationContract]
         Error GetSystemDefinitionMD5Checksum(out string md5);
