@@ -112,6 +112,21 @@ namespace NationalInstruments.VeriStand
         /// <summary>No handler is subscribed for the request.</summary>
         ServiceServerNoDelegateSubscribedErrorCode = -307035,
 
+        /// <summary>No task has reserved the stimulus profile manager.</summary>
+        StimulusProfileManagerNotReserved = -307036,
+
+        /// <summary>Another task holds the stimulus profile manager, or a test file is running.</summary>
+        StimulusProfileManagerInUse = -307037,
+
+        /// <summary>No deployed stimulus profile session has that id.</summary>
+        StimulusProfileSessionNotFound = -307060,
+
+        /// <summary>The session has no sequence of that name on that target.</summary>
+        StimulusProfileSequenceNotFound = -307061,
+
+        /// <summary>The password does not match the session's lock password.</summary>
+        StimulusProfileSessionWrongPassword = -307062,
+
         /// <summary>No configuration is deployed (stimulus profile sessions).</summary>
         NoDeployedConfiguration = -307651,
 

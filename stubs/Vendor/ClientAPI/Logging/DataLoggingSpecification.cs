@@ -9,7 +9,17 @@ namespace NationalInstruments.VeriStand.ClientAPI.Logging
     /// </summary>
     public enum DataLoggingSessionState
     {
+        /// <summary>The session failed (also the state before the host reports one).</summary>
         Error,
+
+        /// <summary>The file is open; the start trigger has not fired yet.</summary>
+        WaitingForStartTrigger,
+
+        /// <summary>Values are written to the file.</summary>
+        Logging,
+
+        /// <summary>The session stopped writing.</summary>
+        Stopped,
     }
 
     /// <summary>

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 
 namespace NationalInstruments.VeriStand.ClientAPI.Logging
@@ -58,6 +59,9 @@ namespace NationalInstruments.VeriStand.ClientAPI.Logging
 
     /// <summary>
     /// A log file: its path, what to do if it exists, its properties, description and channel groups.
+    /// Written in a plain text form (see <see cref="Open"/>): a header of '#' lines, then one
+    /// tab-separated line per sample: the seconds since the session started, then each channel's
+    /// value in group and channel order (invariant culture).
     /// </summary>
     [Serializable]
     public class TdmsLogFile
@@ -96,6 +100,27 @@ namespace NationalInstruments.VeriStand.ClientAPI.Logging
         public void AddProperty(string name, TdmsPropertyDataType dataType, string value)
         {
             properties.Add(new TdmsProperty(name, dataType, value));
+        }
+
+        /// <summary>
+        /// Opens the file for the samples (appended to an existing file when so asked) and writes
+        /// the header: "# Description: ...", "# name=value" per file property, "# group/channel:
+        /// path; name=value; ..." per channel, and the column line "Time", "group/channel", ....
+        /// </summary>
+        public TextWriter Open()
+        {
+            bool append = ConflictOperation == FileConflictOperation.APPEND_TO_FILE && File.Exists(FilePath);
+            var writer = new StreamWriter(FilePath, append);
+            if (!append)
+            {
+                writer.WriteLine("# Description: " + Description);
+                properties.ForEach(p => writer.WriteLine("# " + p));
+                var channels = groups.SelectMany(g => g.Channels.Select(c => new { Column = g.Name + "/" + c.Name, Channel = c })).ToList();
+                channels.ForEach(c => writer.WriteLine("# " + string.Join("; ", new[] { c.Column + ": " + c.Channel.Path }.Concat(c.Channel.Properties.Select(p => p.ToString())))));
+                writer.WriteLine(string.Join("\t", new[] { "Time" }.Concat(channels.Select(c => c.Column))));
+            }
+            writer.Flush();
+            return writer;
         }
 
         /// <summary>
