@@ -11,7 +11,20 @@ namespace NationalInstruments.VeriStand.Data
     [Serializable]
     [DataContract]
     [KnownType(typeof(VoidValue))]
+    [KnownType(typeof(DoubleValue))]
     public abstract class DataValue
     {
+    }
+
+    /// <summary>
+    /// A numeric value (a Boolean as 1/0).
+    /// </summary>
+    [Serializable]
+    [DataContract]
+    public class DoubleValue : DataValue
+    {
+        /// <summary>Gets or sets the value.</summary>
+        [DataMember]
+        public double Value { get; set; }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the vendor's real-time sequence compiler (absent assembly): compiles a sequence file (plain XML, see
-// stubs/Gateway/Example/Sequence.xml) and the sequences it calls, resolving channels through the host.
+// stubs/Gateway/Example/Sequence.xml), resolving its channels through the host.
 namespace RealTimeSequenceDefinitionApi
 {
     using System;
@@ -12,73 +12,65 @@ namespace RealTimeSequenceDefinitionApi
     using NationalInstruments.VeriStand.Contracts;
 
     /// <summary>
-    /// One compiled sequence of a compilation, with the file it came from.
+    /// One compiled sequence of a compilation.
     /// </summary>
     public class SequenceIndexEntry
     {
-        internal SequenceIndexEntry(string path, RealTimeSequence sequence)
+        internal SequenceIndexEntry(RealTimeSequence sequence)
         {
-            Path = path;
             Sequence = sequence;
         }
-
-        /// <summary>Gets the full path of the sequence file.</summary>
-        public string Path { get; }
 
         /// <summary>Gets the compiled sequence.</summary>
         public RealTimeSequence Sequence { get; }
     }
 
     /// <summary>
-    /// Compiles a sequence file and every sequence it calls. The constructor does the work and throws
-    /// <see cref="StimulusProfileCompilationException"/> with all diagnostics if any part fails.
+    /// Compiles a sequence file. The constructor does the work and throws
+    /// <see cref="StimulusProfileCompilationException"/> with all diagnostics if it fails.
     /// </summary>
     /// <remarks>
-    /// File form: a root &lt;Sequence Name="..." ReturnType="Void|Boolean|Int32|UInt32|Int64|UInt64|Double"&gt; holding
-    /// &lt;Parameters&gt; (&lt;Parameter Name DataType [Default]&gt;), &lt;Channels&gt; (&lt;Channel Name Path
-    /// [Size="Scalar|Vector"]&gt;) and &lt;Steps&gt; (&lt;Write Channel Value&gt;, &lt;Fault Channel Value&gt;,
-    /// &lt;Wait Seconds&gt;, &lt;Call Sequence&gt; with &lt;Argument Parameter Value&gt; children, &lt;Return
-    /// [Value]&gt;). A Value is a number, a space-separated list of numbers (vector), true/false or a parameter name.
-    /// A called sequence's path is relative to the calling file's folder.
+    /// File form: a root &lt;Sequence Name="..." ReturnType="Void|Boolean|Double"&gt; holding &lt;Parameters&gt;
+    /// (&lt;Parameter Name DataType [Default]&gt;), &lt;Channels&gt; (&lt;Channel Name Path [Size="Scalar|Vector"]&gt;,
+    /// Path '/'-joined node names below the root) and &lt;Steps&gt; (&lt;Write Channel Value&gt;, &lt;Fault Channel
+    /// Value&gt;, &lt;Wait Seconds&gt;, &lt;Return [Value]&gt;). A Value is a number, a space-separated list of
+    /// numbers (vector channel), true/false or a parameter name.
     /// </remarks>
     public class Compiler
     {
-        private readonly Dictionary<string, RealTimeSequence> _compiled;
         private readonly IGetChannelInfo _channelInfo;
-        private readonly bool _resolveChannels;
         private readonly List<CompilerEvent> _events = new List<CompilerEvent>();
-        private readonly List<SequenceIndexEntry> _index = new List<SequenceIndexEntry>();
-        private readonly HashSet<string> _inProgress = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private string _file;
 
         /// <summary>
         /// Compiles the sequence at <paramref name="path"/>.
         /// </summary>
         /// <param name="path">The sequence file.</param>
         /// <param name="debug">Whether the sequence is deployed for debugging (kept for the deployer).</param>
-        /// <param name="compiledSequences">Compiled sequences by full file path; reused when present, filled with
-        /// every sequence compiled without error.</param>
+        /// <param name="compiledSequences">Receives the compiled sequence by full file path.</param>
         /// <param name="channelInfo">Answers channel questions for the execution target.</param>
-        /// <param name="resolveChannels">Whether to ask <paramref name="channelInfo"/> about referenced channels;
-        /// false only parses and type-checks.</param>
+        /// <param name="resolveChannels">Whether to resolve channels; only true is supported.</param>
         public Compiler(string path, bool debug, Dictionary<string, RealTimeSequence> compiledSequences, IGetChannelInfo channelInfo, bool resolveChannels)
         {
-            _compiled = compiledSequences ?? throw new ArgumentNullException(nameof(compiledSequences));
-            _channelInfo = channelInfo ?? throw new ArgumentNullException(nameof(channelInfo));
-            _resolveChannels = resolveChannels;
+            if (!resolveChannels)
+            {
+                throw new NotSupportedException("The compiler stand-in always resolves channels.");
+            }
+            _channelInfo = channelInfo;
             Debug = debug;
-
-            CompileFile(path, null, 0);
-            SequenceIndex = _index.ToArray();
+            var sequence = CompileFile(path);
             if (_events.Count > 0)
             {
                 throw new StimulusProfileCompilationException(_events);
             }
+            compiledSequences[sequence.FilePath] = sequence;
+            SequenceIndex = new[] { new SequenceIndexEntry(sequence) };
         }
 
         /// <summary>Gets whether the sequence is deployed for debugging.</summary>
         public bool Debug { get; }
 
-        /// <summary>Gets the compiled sequences: the top-level one first, then the called ones in call order.</summary>
+        /// <summary>Gets the compiled sequences (the one compiled).</summary>
         public SequenceIndexEntry[] SequenceIndex { get; }
 
         private static int LineOf(XObject node)
@@ -86,237 +78,154 @@ namespace RealTimeSequenceDefinitionApi
             return node is IXmlLineInfo info && info.HasLineInfo() ? info.LineNumber : 0;
         }
 
-        private void Report(CompilerEventCode code, string file, int line, string message)
+        private void Report(CompilerEventCode code, int line, string message)
         {
-            var where = line > 0 ? string.Format(CultureInfo.InvariantCulture, "{0}({1})", Path.GetFileName(file), line) : Path.GetFileName(file);
-            _events.Add(new CompilerEvent(code, where + ": " + message, file, line));
+            _events.Add(new CompilerEvent(code, string.Format(CultureInfo.InvariantCulture, "{0}({1}): {2}", Path.GetFileName(_file), line, message)));
         }
 
-        private RealTimeSequence CompileFile(string path, string callerFile, int callerLine)
+        private RealTimeSequence CompileFile(string path)
         {
-            string fullPath;
-            try
-            {
-                fullPath = Path.GetFullPath(string.IsNullOrEmpty(callerFile) ? path : Path.Combine(Path.GetDirectoryName(callerFile), path));
-            }
-            catch (Exception ex) when (ex is ArgumentException || ex is NotSupportedException || ex is PathTooLongException)
-            {
-                Report(CompilerEventCode.FileNotFound, callerFile ?? path ?? string.Empty, callerLine, "The sequence path '" + path + "' is not valid.");
-                return null;
-            }
-
-            if (_inProgress.Contains(fullPath))
-            {
-                Report(CompilerEventCode.RecursiveCall, callerFile ?? fullPath, callerLine, "The sequence '" + fullPath + "' calls itself.");
-                return null;
-            }
-
-            if (_compiled.TryGetValue(fullPath, out var cached))
-            {
-                AddToIndex(fullPath, cached);
-                return cached;
-            }
-
+            _file = path ?? string.Empty;
             XDocument document;
             try
             {
-                document = XDocument.Load(fullPath, LoadOptions.SetLineInfo);
+                _file = Path.GetFullPath(path);
+                document = XDocument.Load(_file, LoadOptions.SetLineInfo);
             }
             catch (XmlException ex)
             {
-                Report(CompilerEventCode.InvalidXml, fullPath, ex.LineNumber, ex.Message);
+                Report(CompilerEventCode.InvalidXml, ex.LineNumber, ex.Message);
                 return null;
             }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is NotSupportedException)
             {
-                Report(CompilerEventCode.FileNotFound, callerFile ?? fullPath, callerLine, "The sequence file '" + fullPath + "' cannot be read: " + ex.Message);
+                Report(CompilerEventCode.FileNotFound, 0, "The sequence file '" + path + "' cannot be read: " + ex.Message);
                 return null;
             }
 
             var root = document.Root;
             var name = (string)root.Attribute("Name");
+            var returnTypeText = (string)root.Attribute("ReturnType") ?? "Void";
             if (root.Name.LocalName != "Sequence" || string.IsNullOrEmpty(name))
             {
-                Report(CompilerEventCode.InvalidSequence, fullPath, LineOf(root), "The root element must be <Sequence> with a Name.");
+                Report(CompilerEventCode.InvalidSequence, LineOf(root), "The root element must be <Sequence> with a Name.");
                 return null;
             }
-
-            var errorsBefore = _events.Count;
-            var returnType = DataType.Void;
-            var returnTypeText = (string)root.Attribute("ReturnType");
-            if (returnTypeText != null && !TryParseType(returnTypeText, out returnType))
+            if (!TryParseType(returnTypeText, out DataType returnType))
             {
-                Report(CompilerEventCode.UnknownDataType, fullPath, LineOf(root), "Unknown return type '" + returnTypeText + "'.");
+                Report(CompilerEventCode.UnknownDataType, LineOf(root), "Unknown return type '" + returnTypeText + "'.");
             }
 
-            var sequence = new RealTimeSequence(name, fullPath, returnType);
-            AddToIndex(fullPath, sequence);
-            _inProgress.Add(fullPath);
-            try
-            {
-                ReadParameters(root, sequence);
-                ReadChannels(root, sequence);
-                ReadSteps(root, sequence);
-            }
-            finally
-            {
-                _inProgress.Remove(fullPath);
-            }
-
-            if (_events.Count == errorsBefore)
-            {
-                _compiled[fullPath] = sequence;
-            }
-
+            var sequence = new RealTimeSequence(name, _file, returnType);
+            ReadParameters(root, sequence);
+            ReadChannels(root, sequence);
+            ReadSteps(root, sequence);
             return sequence;
-        }
-
-        private void AddToIndex(string fullPath, RealTimeSequence sequence)
-        {
-            if (!_index.Any(entry => string.Equals(entry.Path, fullPath, StringComparison.OrdinalIgnoreCase)))
-            {
-                _index.Add(new SequenceIndexEntry(fullPath, sequence));
-            }
         }
 
         private static bool TryParseType(string text, out DataType type)
         {
-            return Enum.TryParse(text, true, out type) && Enum.IsDefined(typeof(DataType), type) && !char.IsDigit(text.Trim()[0]) && text.Trim()[0] != '-';
-        }
-
-        private static bool IsInteger(DataType type)
-        {
-            return type == DataType.Int32 || type == DataType.UInt32 || type == DataType.Int64 || type == DataType.UInt64;
+            return Enum.TryParse(text, true, out type) && Enum.IsDefined(typeof(DataType), type) && char.IsLetter(text.Trim()[0]);
         }
 
         private void ReadParameters(XElement root, RealTimeSequence sequence)
         {
-            var file = sequence.FilePath;
             foreach (var element in root.Elements("Parameters").Elements("Parameter"))
             {
                 var line = LineOf(element);
                 var name = (string)element.Attribute("Name");
-                var typeText = (string)element.Attribute("DataType");
-                if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(typeText))
+                var typeText = (string)element.Attribute("DataType") ?? string.Empty;
+                if (string.IsNullOrEmpty(name) || !TryParseType(typeText, out DataType type) || type == DataType.Void)
                 {
-                    Report(CompilerEventCode.InvalidSequence, file, line, "A <Parameter> needs Name and DataType.");
+                    Report(CompilerEventCode.UnknownDataType, line, "A <Parameter> needs a Name and a DataType Boolean or Double.");
                     continue;
                 }
-
-                if (!TryParseType(typeText, out var type) || type == DataType.Void)
-                {
-                    Report(CompilerEventCode.UnknownDataType, file, line, "Parameter '" + name + "' has an unknown data type '" + typeText + "'.");
-                    continue;
-                }
-
                 if (sequence.Variables.Parameters.Find<ParameterDeclaration>(p => p.Identifier == name) != null)
                 {
-                    Report(CompilerEventCode.DuplicateName, file, line, "Parameter '" + name + "' is declared twice.");
+                    Report(CompilerEventCode.DuplicateName, line, "Parameter '" + name + "' is declared twice.");
                     continue;
                 }
 
-                double defaultValue = 0;
-                var defaultText = (string)element.Attribute("Default");
-                if (defaultText != null)
+                var literal = ParseLiteral((string)element.Attribute("Default") ?? "0");
+                if (literal == null || !CheckFits(literal, type, line, "Default"))
                 {
-                    var literal = ParseLiteral(defaultText);
-                    if (literal == null || literal.Literal.Length != 1 || !Fits(literal, type))
-                    {
-                        Report(CompilerEventCode.TypeMismatch, file, line, "Default '" + defaultText + "' does not fit parameter '" + name + "' of type " + type + ".");
-                        continue;
-                    }
-
-                    defaultValue = literal.Literal[0];
+                    continue;
                 }
-
-                sequence.Variables.Parameters.Add(new ParameterDeclaration(name, type, defaultValue));
+                sequence.Variables.Parameters.Add(new ParameterDeclaration(name, type, literal.Literal[0]));
             }
         }
 
         private void ReadChannels(XElement root, RealTimeSequence sequence)
         {
-            var file = sequence.FilePath;
             foreach (var element in root.Elements("Channels").Elements("Channel"))
             {
                 var line = LineOf(element);
                 var name = (string)element.Attribute("Name");
                 var path = (string)element.Attribute("Path");
                 var sizeText = (string)element.Attribute("Size") ?? "Scalar";
-                if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(path))
+                if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(path)
+                    || !Enum.TryParse(sizeText, true, out ChannelSizeType size) || !Enum.IsDefined(typeof(ChannelSizeType), size) || !char.IsLetter(sizeText[0]))
                 {
-                    Report(CompilerEventCode.InvalidSequence, file, line, "A <Channel> needs Name and Path.");
+                    Report(CompilerEventCode.InvalidSequence, line, "A <Channel> needs a Name, a Path and a Size Scalar or Vector.");
                     continue;
                 }
-
-                if (!Enum.TryParse(sizeText, true, out ChannelSizeType size) || !Enum.IsDefined(typeof(ChannelSizeType), size) || char.IsDigit(sizeText.Trim()[0]))
-                {
-                    Report(CompilerEventCode.InvalidSequence, file, line, "Channel '" + name + "' has an unknown Size '" + sizeText + "'.");
-                    continue;
-                }
-
                 if (sequence.Channels.Any(c => c.Name == name))
                 {
-                    Report(CompilerEventCode.DuplicateName, file, line, "Channel '" + name + "' is declared twice.");
+                    Report(CompilerEventCode.DuplicateName, line, "Channel '" + name + "' is declared twice.");
+                    continue;
+                }
+                if (!_channelInfo.DoesChannelExist(path))
+                {
+                    Report(CompilerEventCode.UnknownChannel, line, "The channel '" + path + "' does not exist.");
+                    continue;
+                }
+                if (!_channelInfo.IsChannelOfType(path, size))
+                {
+                    Report(CompilerEventCode.ChannelSizeMismatch, line, "The channel '" + path + "' is not a " + size.ToString().ToLowerInvariant() + " channel.");
                     continue;
                 }
 
                 var reference = new ChannelReference(name, path, size);
-                if (_resolveChannels)
-                {
-                    if (!_channelInfo.DoesChannelExist(path))
-                    {
-                        Report(CompilerEventCode.UnknownChannel, file, line, "The channel '" + path + "' does not exist.");
-                        continue;
-                    }
-
-                    if (!_channelInfo.IsChannelOfType(path, size))
-                    {
-                        Report(CompilerEventCode.ChannelSizeMismatch, file, line, "The channel '" + path + "' is not a " + size.ToString().ToLowerInvariant() + " channel.");
-                        continue;
-                    }
-
-                    if (size == ChannelSizeType.Vector)
-                    {
-                        reference.VectorSize = _channelInfo.GetVectorChannelSize(path);
-                    }
-
-                    reference.DataIndex = _channelInfo.GetChannelDataIndex(path);
-                }
-
+                reference.Count = size == ChannelSizeType.Vector ? _channelInfo.GetVectorChannelSize(path) / sizeof(double) : 1;
+                reference.DataIndex = _channelInfo.GetChannelDataIndex(path);
                 sequence.Channels.Add(reference);
             }
         }
 
         private void ReadSteps(XElement root, RealTimeSequence sequence)
         {
-            var file = sequence.FilePath;
             foreach (var element in root.Elements("Steps").Elements())
             {
                 var line = LineOf(element);
-                if (!Enum.TryParse(element.Name.LocalName, false, out StepKind kind) || !Enum.IsDefined(typeof(StepKind), kind) || char.IsDigit(element.Name.LocalName[0]))
+                if (!Enum.TryParse(element.Name.LocalName, false, out StepKind kind) || !Enum.IsDefined(typeof(StepKind), kind) || !char.IsLetter(element.Name.LocalName[0]))
                 {
-                    Report(CompilerEventCode.UnknownStep, file, line, "Unknown step <" + element.Name.LocalName + ">.");
+                    Report(CompilerEventCode.UnknownStep, line, "Unknown step <" + element.Name.LocalName + ">.");
                     continue;
                 }
 
-                var step = new SequenceStep(kind, line);
+                var step = new SequenceStep(kind);
                 bool ok;
-                switch (kind)
+                if (kind == StepKind.Write || kind == StepKind.Fault)
                 {
-                    case StepKind.Write:
-                    case StepKind.Fault:
-                        ok = ReadChannelStep(element, sequence, step);
-                        break;
-                    case StepKind.Wait:
-                        step.Value = ReadOperand(element, "Seconds", sequence);
-                        ok = step.Value != null && CheckFits(step.Value, DataType.Double, file, line, "Seconds");
-                        break;
-                    case StepKind.Call:
-                        ok = ReadCall(element, sequence, step);
-                        break;
-                    default:
-                        ok = ReadReturn(element, sequence, step);
-                        break;
+                    ok = ReadChannelStep(element, sequence, step, line);
+                }
+                else if (kind == StepKind.Wait)
+                {
+                    step.Value = ReadOperand(element, "Seconds", sequence);
+                    ok = step.Value != null && CheckFits(step.Value, DataType.Double, line, "Seconds");
+                }
+                else if (sequence.ReturnType == DataType.Void || element.Attribute("Value") == null)
+                {
+                    ok = sequence.ReturnType == DataType.Void && element.Attribute("Value") == null;
+                    if (!ok)
+                    {
+                        Report(CompilerEventCode.TypeMismatch, line, "The sequence returns " + sequence.ReturnType + ": <Return> must match.");
+                    }
+                }
+                else
+                {
+                    step.Value = ReadOperand(element, "Value", sequence);
+                    ok = step.Value != null && CheckFits(step.Value, sequence.ReturnType, line, "Value");
                 }
 
                 if (ok)
@@ -326,164 +235,63 @@ namespace RealTimeSequenceDefinitionApi
             }
         }
 
-        private bool ReadChannelStep(XElement element, RealTimeSequence sequence, SequenceStep step)
+        private bool ReadChannelStep(XElement element, RealTimeSequence sequence, SequenceStep step, int line)
         {
-            var file = sequence.FilePath;
             var alias = (string)element.Attribute("Channel");
-            var channel = sequence.Channels.FirstOrDefault(c => c.Name == alias);
-            if (channel == null)
+            step.Channel = sequence.Channels.FirstOrDefault(c => c.Name == alias);
+            if (step.Channel == null)
             {
-                // A channel whose declaration failed has been reported already.
-                Report(CompilerEventCode.UnknownIdentifier, file, step.Line, "The step refers to an undeclared or unresolved channel '" + alias + "'.");
+                Report(CompilerEventCode.UnknownIdentifier, line, "The step refers to an undeclared or unresolved channel '" + alias + "'.");
                 return false;
             }
 
-            step.Channel = channel;
             step.Value = ReadOperand(element, "Value", sequence);
+            var path = step.Channel.Path;
             if (step.Value == null)
             {
                 return false;
             }
-
-            if (channel.Size == ChannelSizeType.Vector)
+            if (step.Channel.Size == ChannelSizeType.Vector && (step.Value.Literal == null || step.Value.Literal.Length != step.Channel.Count))
             {
-                var count = channel.VectorSize / sizeof(double);
-                if (step.Value.Literal == null || (_resolveChannels && step.Value.Literal.Length != count))
-                {
-                    Report(CompilerEventCode.TypeMismatch, file, step.Line, "The vector channel '" + channel.Path + "' needs a list of " + count + " numbers.");
-                    return false;
-                }
+                Report(CompilerEventCode.TypeMismatch, line, "The vector channel '" + path + "' needs a list of " + step.Channel.Count + " numbers.");
+                return false;
             }
-            else if (!CheckFits(step.Value, DataType.Double, file, step.Line, "Value"))
+            if (step.Channel.Size == ChannelSizeType.Scalar && !CheckFits(step.Value, DataType.Double, line, "Value"))
             {
                 return false;
             }
 
-            if (!_resolveChannels)
+            if (step.Kind == StepKind.Write && !_channelInfo.IsChannelWritable(path))
             {
-                return true;
+                Report(CompilerEventCode.ChannelNotWritable, line, "The channel '" + path + "' cannot be written from this target.");
+                return false;
             }
-
-            if (step.Kind == StepKind.Write)
+            if (step.Kind == StepKind.Fault)
             {
-                if (!_channelInfo.IsChannelWritable(channel.Path))
+                if (!_channelInfo.IsChannelFaultable(path))
                 {
-                    Report(CompilerEventCode.ChannelNotWritable, file, step.Line, "The channel '" + channel.Path + "' cannot be written from this target.");
+                    Report(CompilerEventCode.ChannelNotFaultable, line, "The channel '" + path + "' cannot be faulted from this target.");
                     return false;
                 }
+                step.Channel.FaultIndex = _channelInfo.GetChannelFaultIndex(path);
             }
-            else
-            {
-                if (!_channelInfo.IsChannelFaultable(channel.Path))
-                {
-                    Report(CompilerEventCode.ChannelNotFaultable, file, step.Line, "The channel '" + channel.Path + "' cannot be faulted from this target.");
-                    return false;
-                }
-
-                channel.FaultIndex = _channelInfo.GetChannelFaultIndex(channel.Path);
-            }
-
             return true;
-        }
-
-        private bool ReadCall(XElement element, RealTimeSequence sequence, SequenceStep step)
-        {
-            var file = sequence.FilePath;
-            var target = (string)element.Attribute("Sequence");
-            if (string.IsNullOrEmpty(target))
-            {
-                Report(CompilerEventCode.InvalidSequence, file, step.Line, "A <Call> needs a Sequence.");
-                return false;
-            }
-
-            var callee = CompileFile(target, file, step.Line);
-            if (callee == null)
-            {
-                return false;
-            }
-
-            step.Called = callee;
-            var ok = true;
-            foreach (var argument in element.Elements("Argument"))
-            {
-                var line = LineOf(argument);
-                var name = (string)argument.Attribute("Parameter");
-                var declaration = callee.Variables.Parameters.Find<ParameterDeclaration>(p => p.Identifier == name);
-                if (declaration == null)
-                {
-                    Report(CompilerEventCode.UnknownIdentifier, file, line, "The sequence '" + callee.Name + "' has no parameter '" + name + "'.");
-                    ok = false;
-                    continue;
-                }
-
-                if (step.Arguments.ContainsKey(name))
-                {
-                    Report(CompilerEventCode.DuplicateName, file, line, "The parameter '" + name + "' is assigned twice.");
-                    ok = false;
-                    continue;
-                }
-
-                var value = ReadOperand(argument, "Value", sequence);
-                if (value == null || !CheckFits(value, declaration.DataType, file, line, "Value"))
-                {
-                    ok = false;
-                    continue;
-                }
-
-                step.Arguments.Add(name, value);
-            }
-
-            return ok;
-        }
-
-        private bool ReadReturn(XElement element, RealTimeSequence sequence, SequenceStep step)
-        {
-            var file = sequence.FilePath;
-            var hasValue = element.Attribute("Value") != null;
-            if (sequence.ReturnType == DataType.Void)
-            {
-                if (hasValue)
-                {
-                    Report(CompilerEventCode.TypeMismatch, file, step.Line, "The sequence returns no value.");
-                    return false;
-                }
-
-                return true;
-            }
-
-            if (!hasValue)
-            {
-                Report(CompilerEventCode.TypeMismatch, file, step.Line, "The sequence must return a " + sequence.ReturnType + " value.");
-                return false;
-            }
-
-            step.Value = ReadOperand(element, "Value", sequence);
-            return step.Value != null && CheckFits(step.Value, sequence.ReturnType, file, step.Line, "Value");
         }
 
         private Operand ReadOperand(XElement element, string attribute, RealTimeSequence sequence)
         {
             var text = ((string)element.Attribute(attribute))?.Trim();
-            if (string.IsNullOrEmpty(text))
+            var operand = string.IsNullOrEmpty(text) ? null : ParseLiteral(text);
+            if (operand == null && !string.IsNullOrEmpty(text))
             {
-                Report(CompilerEventCode.InvalidSequence, sequence.FilePath, LineOf(element), "<" + element.Name.LocalName + "> needs " + attribute + ".");
-                return null;
+                var parameter = sequence.Variables.Parameters.Find<ParameterDeclaration>(p => p.Identifier == text);
+                operand = parameter == null ? null : new Operand(parameter.Identifier, null, parameter.DataType);
             }
-
-            var literal = ParseLiteral(text);
-            if (literal != null)
+            if (operand == null)
             {
-                return literal;
+                Report(CompilerEventCode.UnknownIdentifier, LineOf(element), "<" + element.Name.LocalName + "> needs " + attribute + ": a number or a parameter.");
             }
-
-            var parameter = sequence.Variables.Parameters.Find<ParameterDeclaration>(p => p.Identifier == text);
-            if (parameter == null)
-            {
-                Report(CompilerEventCode.UnknownIdentifier, sequence.FilePath, LineOf(element), "'" + text + "' is neither a number nor a parameter.");
-                return null;
-            }
-
-            return new Operand(parameter.Identifier, null, parameter.DataType);
+            return operand;
         }
 
         private static Operand ParseLiteral(string text)
@@ -503,52 +311,18 @@ namespace RealTimeSequenceDefinitionApi
                     return null;
                 }
             }
-
             return values.Length == 0 ? null : new Operand(null, values, DataType.Double);
         }
 
-        private static bool Fits(Operand value, DataType target)
+        private bool CheckFits(Operand value, DataType target, int line, string what)
         {
-            if (target == DataType.Boolean || value.Type == DataType.Boolean)
-            {
-                return target == value.Type;
-            }
-
-            if (target == DataType.Double)
+            // One value only (lists go to vector channels); Boolean and Double do not mix.
+            if ((value.Literal == null || value.Literal.Length == 1) && (value.Type == DataType.Boolean) == (target == DataType.Boolean))
             {
                 return true;
             }
-
-            if (value.Literal != null)
-            {
-                // A literal fits an integer type when it is whole and in range.
-                return value.Literal.All(v => v == Math.Floor(v) && v >= MinOf(target) && v <= MaxOf(target));
-            }
-
-            // A parameter fits another integer type; a Double parameter would be narrowed.
-            return IsInteger(value.Type);
-        }
-
-        private static double MinOf(DataType type)
-        {
-            return type == DataType.Int32 ? int.MinValue : type == DataType.Int64 ? long.MinValue : 0;
-        }
-
-        private static double MaxOf(DataType type)
-        {
-            return type == DataType.Int32 ? int.MaxValue : type == DataType.UInt32 ? uint.MaxValue : type == DataType.Int64 ? long.MaxValue : ulong.MaxValue;
-        }
-
-        private bool CheckFits(Operand value, DataType target, string file, int line, string what)
-        {
-            // Only a vector channel's Write or Fault takes a list; everything else takes one value.
-            if ((value.Literal == null || value.Literal.Length == 1) && Fits(value, target))
-            {
-                return true;
-            }
-
             var shown = value.Parameter ?? string.Join(" ", value.Literal.Select(v => v.ToString(CultureInfo.InvariantCulture)));
-            Report(CompilerEventCode.TypeMismatch, file, line, what + " '" + shown + "' of type " + value.Type + " does not fit type " + target + ".");
+            Report(CompilerEventCode.TypeMismatch, line, what + " '" + shown + "' of type " + value.Type + " does not fit type " + target + ".");
             return false;
         }
     }

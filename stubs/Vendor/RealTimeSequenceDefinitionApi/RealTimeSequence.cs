@@ -4,9 +4,7 @@ namespace NationalInstruments.VeriStand.Contracts
     using System.Collections.Generic;
     using RealTimeSequenceDefinitionApi;
 
-    /// <summary>
-    /// Data type of a parameter or of a sequence's return value.
-    /// </summary>
+    /// <summary>Data type of a parameter or of a sequence's return value.</summary>
     public enum DataType
     {
         /// <summary>No value (return type only).</summary>
@@ -15,31 +13,14 @@ namespace NationalInstruments.VeriStand.Contracts
         /// <summary>true/false, held as 1/0.</summary>
         Boolean = 1,
 
-        /// <summary>Signed 32-bit integer.</summary>
-        Int32 = 2,
-
-        /// <summary>Unsigned 32-bit integer.</summary>
-        UInt32 = 3,
-
-        /// <summary>Signed 64-bit integer.</summary>
-        Int64 = 4,
-
-        /// <summary>Unsigned 64-bit integer.</summary>
-        UInt64 = 5,
-
         /// <summary>64-bit floating point.</summary>
         Double = 6,
     }
 
-    /// <summary>
-    /// A declared parameter of a sequence.
-    /// </summary>
+    /// <summary>A declared parameter of a sequence.</summary>
     public class ParameterDeclaration
     {
-        /// <summary>
-        /// Initializes a new instance of the <see cref="ParameterDeclaration"/> class.
-        /// </summary>
-        public ParameterDeclaration(string identifier, DataType dataType, double defaultValue)
+        internal ParameterDeclaration(string identifier, DataType dataType, double defaultValue)
         {
             Identifier = identifier;
             DataType = dataType;
@@ -56,9 +37,7 @@ namespace NationalInstruments.VeriStand.Contracts
         public double DefaultValue { get; }
     }
 
-    /// <summary>
-    /// A compiled sequence: declarations, resolved channel references and steps.
-    /// </summary>
+    /// <summary>A compiled sequence: declarations, resolved channel references and steps.</summary>
     public class RealTimeSequence
     {
         internal RealTimeSequence(string name, string filePath, DataType returnType)
@@ -66,9 +45,6 @@ namespace NationalInstruments.VeriStand.Contracts
             Name = name;
             FilePath = filePath;
             ReturnType = returnType;
-            Variables = new SequenceVariables();
-            Channels = new List<ChannelReference>();
-            Steps = new List<SequenceStep>();
         }
 
         /// <summary>Gets the sequence's name.</summary>
@@ -81,13 +57,13 @@ namespace NationalInstruments.VeriStand.Contracts
         public DataType ReturnType { get; }
 
         /// <summary>Gets the declared variables (parameters).</summary>
-        public SequenceVariables Variables { get; }
+        public SequenceVariables Variables { get; } = new SequenceVariables();
 
         /// <summary>Gets the channel references, resolved against the execution target.</summary>
-        public List<ChannelReference> Channels { get; }
+        public List<ChannelReference> Channels { get; } = new List<ChannelReference>();
 
         /// <summary>Gets the steps in execution order.</summary>
-        public List<SequenceStep> Steps { get; }
+        public List<SequenceStep> Steps { get; } = new List<SequenceStep>();
     }
 }
 
@@ -98,31 +74,19 @@ namespace RealTimeSequenceDefinitionApi
     using System.Collections.Generic;
     using NationalInstruments.VeriStand.Contracts;
 
-    /// <summary>
-    /// The variables a sequence declares.
-    /// </summary>
+    /// <summary>The variables a sequence declares.</summary>
     public class SequenceVariables
     {
         /// <summary>Gets the parameters, in declaration order.</summary>
         public DeclarationCollection Parameters { get; } = new DeclarationCollection();
     }
 
-    /// <summary>
-    /// An ordered list of declarations searchable by declaration type.
-    /// </summary>
+    /// <summary>An ordered list of declarations searchable by declaration type.</summary>
     public class DeclarationCollection : IEnumerable<ParameterDeclaration>
     {
         private readonly List<ParameterDeclaration> _items = new List<ParameterDeclaration>();
 
-        /// <summary>Gets the number of declarations.</summary>
-        public int Count => _items.Count;
-
-        /// <summary>Gets the declaration at an index.</summary>
-        public ParameterDeclaration this[int index] => _items[index];
-
-        /// <summary>
-        /// Returns the first declaration of type T that matches, or null.
-        /// </summary>
+        /// <summary>Returns the first declaration of type T that matches, or null.</summary>
         public T Find<T>(Predicate<T> match) where T : ParameterDeclaration
         {
             foreach (var item in _items)
@@ -132,7 +96,6 @@ namespace RealTimeSequenceDefinitionApi
                     return typed;
                 }
             }
-
             return null;
         }
 
@@ -144,9 +107,7 @@ namespace RealTimeSequenceDefinitionApi
         internal void Add(ParameterDeclaration item) => _items.Add(item);
     }
 
-    /// <summary>
-    /// A channel a sequence refers to, with the indices the host gave for it.
-    /// </summary>
+    /// <summary>A channel a sequence refers to, with the indices the host gave for it.</summary>
     public class ChannelReference
     {
         internal ChannelReference(string name, string path, ChannelSizeType size)
@@ -166,19 +127,17 @@ namespace RealTimeSequenceDefinitionApi
         /// <summary>Gets the channel's shape.</summary>
         public ChannelSizeType Size { get; }
 
+        /// <summary>Gets the number of values (1 for a scalar).</summary>
+        public int Count { get; internal set; }
+
         /// <summary>Gets the channel's index in the data buffer.</summary>
         public int DataIndex { get; internal set; }
 
         /// <summary>Gets the channel's index in the fault buffer, or -1 if no step faults it.</summary>
         public int FaultIndex { get; internal set; }
-
-        /// <summary>Gets the size in bytes of a vector channel (0 for a scalar).</summary>
-        public int VectorSize { get; internal set; }
     }
 
-    /// <summary>
-    /// What a step does.
-    /// </summary>
+    /// <summary>What a step does.</summary>
     public enum StepKind
     {
         /// <summary>Write Value to Channel.</summary>
@@ -190,16 +149,11 @@ namespace RealTimeSequenceDefinitionApi
         /// <summary>Wait Value seconds.</summary>
         Wait,
 
-        /// <summary>Run the called sequence with Arguments.</summary>
-        Call,
-
         /// <summary>End the sequence, returning Value if the return type is not Void.</summary>
         Return,
     }
 
-    /// <summary>
-    /// A value in a step: a literal or a parameter.
-    /// </summary>
+    /// <summary>A value in a step: a literal or a parameter.</summary>
     public class Operand
     {
         internal Operand(string parameter, double[] literal, DataType type)
@@ -219,34 +173,21 @@ namespace RealTimeSequenceDefinitionApi
         public DataType Type { get; }
     }
 
-    /// <summary>
-    /// One compiled step.
-    /// </summary>
+    /// <summary>One compiled step.</summary>
     public class SequenceStep
     {
-        internal SequenceStep(StepKind kind, int line)
+        internal SequenceStep(StepKind kind)
         {
             Kind = kind;
-            Line = line;
-            Arguments = new Dictionary<string, Operand>();
         }
 
         /// <summary>Gets what the step does.</summary>
         public StepKind Kind { get; }
 
-        /// <summary>Gets the step's line in its file.</summary>
-        public int Line { get; }
-
         /// <summary>Gets the channel written or faulted (Write, Fault).</summary>
         public ChannelReference Channel { get; internal set; }
 
-        /// <summary>Gets the value (Write, Fault, Wait, Return).</summary>
+        /// <summary>Gets the value (Write, Fault, Wait, Return with a value).</summary>
         public Operand Value { get; internal set; }
-
-        /// <summary>Gets the called sequence (Call).</summary>
-        public RealTimeSequence Called { get; internal set; }
-
-        /// <summary>Gets the arguments by callee parameter name (Call).</summary>
-        public Dictionary<string, Operand> Arguments { get; }
     }
 }

@@ -3,42 +3,27 @@ namespace NationalInstruments.VeriStand.Contracts
 {
     using System;
     using System.Collections.Generic;
-    using System.Collections.ObjectModel;
-    using System.Linq;
     using RealTimeSequenceDefinitionApi;
 
-    /// <summary>
-    /// Thrown by the compiler when a sequence (or one it calls) cannot be compiled; carries every diagnostic.
-    /// </summary>
+    /// <summary>Thrown by the compiler when a sequence cannot be compiled; carries every diagnostic.</summary>
     [Serializable]
     public class StimulusProfileCompilationException : Exception
     {
-        /// <summary>
-        /// Initializes a new instance with the diagnostics that made compilation fail.
-        /// </summary>
-        public StimulusProfileCompilationException(IEnumerable<CompilerEvent> events)
-            : this(events.ToList())
+        /// <summary>Initializes a new instance with the diagnostics that made compilation fail.</summary>
+        public StimulusProfileCompilationException(List<CompilerEvent> events)
+            : base(events[0].Message)
         {
+            Events = events.AsReadOnly();
         }
 
-        private StimulusProfileCompilationException(IList<CompilerEvent> events)
-            : base(events.Count == 0 ? "The sequence could not be compiled." : events[0].Message)
-        {
-            Events = new ReadOnlyCollection<CompilerEvent>(events);
-        }
-
-        /// <summary>
-        /// Gets the diagnostics, in the order they were found.
-        /// </summary>
-        public ReadOnlyCollection<CompilerEvent> Events { get; }
+        /// <summary>Gets the diagnostics, in the order they were found.</summary>
+        public IReadOnlyList<CompilerEvent> Events { get; }
     }
 }
 
 namespace RealTimeSequenceDefinitionApi
 {
-    /// <summary>
-    /// Kind of a compiler diagnostic.
-    /// </summary>
+    /// <summary>Kind of a compiler diagnostic.</summary>
     public enum CompilerEventCode
     {
         /// <summary>The sequence file does not exist or cannot be read.</summary>
@@ -47,7 +32,7 @@ namespace RealTimeSequenceDefinitionApi
         /// <summary>The file is not well-formed XML.</summary>
         InvalidXml = 2,
 
-        /// <summary>The XML is not a sequence (missing element or attribute, bad number).</summary>
+        /// <summary>The XML is not a sequence (missing element or attribute).</summary>
         InvalidSequence = 3,
 
         /// <summary>A data type name is not known.</summary>
@@ -68,34 +53,24 @@ namespace RealTimeSequenceDefinitionApi
         /// <summary>A step faults a channel that is not faultable.</summary>
         ChannelNotFaultable = 9,
 
-        /// <summary>A step names a channel, parameter or argument that is not declared.</summary>
+        /// <summary>A step names a channel or parameter that is not declared.</summary>
         UnknownIdentifier = 10,
 
         /// <summary>A value's type does not fit where it is used.</summary>
         TypeMismatch = 11,
 
-        /// <summary>A sequence calls itself, directly or through others.</summary>
-        RecursiveCall = 12,
-
         /// <summary>A step element is not known.</summary>
         UnknownStep = 13,
     }
 
-    /// <summary>
-    /// One compiler diagnostic.
-    /// </summary>
+    /// <summary>One compiler diagnostic.</summary>
     [System.Serializable]
     public class CompilerEvent
     {
-        /// <summary>
-        /// Initializes a new instance of the <see cref="CompilerEvent"/> class.
-        /// </summary>
-        public CompilerEvent(CompilerEventCode code, string message, string filePath, int line)
+        internal CompilerEvent(CompilerEventCode code, string message)
         {
             Code = code;
             Message = message;
-            FilePath = filePath;
-            Line = line;
         }
 
         /// <summary>Gets the kind of diagnostic.</summary>
@@ -103,11 +78,5 @@ namespace RealTimeSequenceDefinitionApi
 
         /// <summary>Gets the text, naming the file and line.</summary>
         public string Message { get; }
-
-        /// <summary>Gets the sequence file the diagnostic is about.</summary>
-        public string FilePath { get; }
-
-        /// <summary>Gets the 1-based line in the file, or 0 if unknown.</summary>
-        public int Line { get; }
     }
 }
