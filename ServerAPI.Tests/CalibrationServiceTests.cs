@@ -17,7 +17,7 @@ namespace ServerAPI.Tests
         private const string Switch = "Targets/Controller/User Channels/Switch";
 
         /// <summary>Records the calibration updates pushed to a subscribed client.</summary>
-        private class Updates : FaultServiceTests.Quiet, ICalibrationServicesStatusCallback
+        private class Updates : QuietCallback, ICalibrationServicesStatusCallback
         {
             private readonly BlockingCollection<string> _received = new BlockingCollection<string>();
 
@@ -47,7 +47,7 @@ namespace ServerAPI.Tests
         [Fact]
         public void ACalibrationSetThroughAnAliasIsReadBackThroughTheNodePathAndPushed()
         {
-            var calibration = TestGateway.Client<ICalibrationServices>("CalibrationServer", new FaultServiceTests.Quiet());
+            var calibration = TestGateway.Client<ICalibrationServices>("CalibrationServer", new QuietCallback());
             var updates = new Updates();
             var calibration2 = TestGateway.Client<ICalibrationServices2>("CalibrationServer2", updates);
             calibration2.SubscribeServiceClosingEvt();
@@ -73,7 +73,7 @@ namespace ServerAPI.Tests
         [Fact]
         public void RawValuesFollowTheCalibration()
         {
-            var calibration = TestGateway.Client<ICalibrationServices>("CalibrationServer", new FaultServiceTests.Quiet());
+            var calibration = TestGateway.Client<ICalibrationServices>("CalibrationServer", new QuietCallback());
             var calibration2 = TestGateway.Client<ICalibrationServices2>("CalibrationServer2", new Updates());
             try
             {
@@ -123,7 +123,7 @@ namespace ServerAPI.Tests
         [Fact]
         public void UnknownAndUnscalableChannelsAreRefused()
         {
-            var calibration = TestGateway.Client<ICalibrationServices>("CalibrationServer", new FaultServiceTests.Quiet());
+            var calibration = TestGateway.Client<ICalibrationServices>("CalibrationServer", new QuietCallback());
             var calibration2 = TestGateway.Client<ICalibrationServices2>("CalibrationServer2", new Updates());
 
             Assert.Equal((int)ServerResources.ServerError_CouldNotFindX, calibration.SetCalibration("Nowhere", 0, new[] { 0.0, 1.0 }, 0, 0, 0, "", 0, 1).Code);

@@ -13,7 +13,7 @@ namespace ServerAPI.Tests
 
         private static ICustomDeviceServices Client()
         {
-            return TestGateway.Client<ICustomDeviceServices>("CustomDeviceServer", new FaultServiceTests.Quiet());
+            return TestGateway.Client<ICustomDeviceServices>("CustomDeviceServer", new QuietCallback());
         }
 
         [Fact]

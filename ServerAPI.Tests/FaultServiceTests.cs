@@ -13,20 +13,9 @@ namespace ServerAPI.Tests
         private const string Pressure = "Targets/Controller/Fault Channels/Pressure";
         private const string Flow = "Targets/Controller/Fault Channels/Flow";
 
-        /// <summary>A callback object for clients that expect no pushes (serves every status contract).</summary>
-        public class Quiet : IDataServicesCallback
-        {
-            public void MaintainServiceConnection() { }
-            public void OnServiceClosing() { }
-            public void OnSystemStateChange(byte state) { }
-            public void OnGatewayStatusNotification(string status) { }
-            public void OnGatewayErrorNotification(Error error) { }
-            public void OnTargetStateChange(string target, byte state) { }
-        }
-
         /// <summary>One data service client for these tests (each new client takes Mono's WCF a while).</summary>
         internal static readonly System.Lazy<IDataServices2> Data =
-            new System.Lazy<IDataServices2>(() => TestGateway.Client<IDataServices2>("DataServer", new Quiet()));
+            new System.Lazy<IDataServices2>(() => TestGateway.Client<IDataServices2>("DataServer", new QuietCallback()));
 
         private static double ReadThroughDataService(string channel)
         {
@@ -38,7 +27,7 @@ namespace ServerAPI.Tests
         [Fact]
         public void AFaultedChannelReadsItsFaultValueUntilCleared()
         {
-            var faults = TestGateway.Client<IFaultServices>("FaultServer", new Quiet());
+            var faults = TestGateway.Client<IFaultServices>("FaultServer", new QuietCallback());
             double before = ReadThroughDataService(Pressure);
             try
             {
@@ -61,7 +50,7 @@ namespace ServerAPI.Tests
         [Fact]
         public void TheFaultListNamesFaultedChannelsByAliasAndClearingEmptiesIt()
         {
-            var faults = TestGateway.Client<IFaultServices>("FaultServer", new Quiet());
+            var faults = TestGateway.Client<IFaultServices>("FaultServer", new QuietCallback());
             try
             {
                 Assert.False(faults.SetMultipleFaults(new[] { Pressure, Flow }, new[] { 1.5, 2.5 }).IsError);
@@ -87,7 +76,7 @@ namespace ServerAPI.Tests
         [Fact]
         public void UnknownAndUnfaultableChannelsAreRefusedAndABadBatchFaultsNothing()
         {
-            var faults = TestGateway.Client<IFaultServices>("FaultServer", new Quiet());
+            var faults = TestGateway.Client<IFaultServices>("FaultServer", new QuietCallback());
 
             Assert.Equal((int)ErrorCode.VSFEErrorIDTranslationMissing, faults.SetFaultValue("Targets/Controller/Nowhere", 1).Code);
             Assert.Equal((int)ErrorCode.VSFEErrorChannelNotFaultable, faults.GetFaultValue("Targets/Controller/User Channels/Switch", out bool _, out double _).Code);
