@@ -23,8 +23,5 @@ namespace NationalInstruments.VeriStand.ClientAPI
 
         /// <summary>Shutting down.</summary>
         Stopping = 5,
-
-        /// <summary>Online (read by the code, set by nothing).</summary>
-        Online = 6,
     }
 }
