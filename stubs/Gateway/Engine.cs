@@ -3,6 +3,7 @@
 // system definition to the services.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using NationalInstruments.VeriStand.ClientAPI;
 using NationalInstruments.VeriStand.Compiler;
@@ -126,7 +127,7 @@ namespace Gateway
                     bool disabled;
                     node.GetBooleanProperty("Disable Target", out disabled);
                     target.Disabled = disabled;
-                    CollectChannels(node, target.Channels);
+                    target.Channels.AddRange(node.GetNodeChildren(true, TraversalMode.Normal).OfType<ChannelType>());
                     int length = 1;
                     foreach (ChannelType channel in target.Channels)
                     {
@@ -207,18 +208,6 @@ namespace Gateway
         public void Dispose()
         {
             Undeploy();
-        }
-
-        private static void CollectChannels(BaseNodeType node, List<ChannelType> channels)
-        {
-            foreach (BaseNodeType child in node.GetNodeChildren(false, TraversalMode.TopLevelOnly))
-            {
-                if (child is ChannelType channel)
-                {
-                    channels.Add(channel);
-                }
-                CollectChannels(child, channels);
-            }
         }
 
         private void Release()
