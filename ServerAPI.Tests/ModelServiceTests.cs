@@ -186,6 +186,23 @@ namespace ServerAPI.Tests
         }
 
         [Fact]
+        public void AParameterFileTheHandlerCannotReadGivesItsErrorAndChangesNothing()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "malformed-parameters.txt");
+            File.WriteAllText(file, "Gain = 4\nEngine/Table = 1;2;3\n");
+            try
+            {
+                double[] before = Read("Gain")[0].Value;
+                Assert.True(Writer.Value.UpdateParametersFromFile(Target, new[] { file }).IsError);
+                Assert.Equal(before, Read("Gain")[0].Value);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void SignalValuesArriveLaterThroughTheCallback()
         {
             var engine = TestGateway.Instance.Engine;

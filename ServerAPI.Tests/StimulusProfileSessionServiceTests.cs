@@ -110,6 +110,24 @@ namespace ServerAPI.Tests
         }
 
         [Fact]
+        public void ASessionDeployedWithAutoStartRunsByItself()
+        {
+            var pushes = new Pushes();
+            var client = Client(pushes);
+            Error error = client.DeploySession(Controller, Session(false, "Set", TestGateway.ExampleFile("Sequence.xml")), true, out string id);
+            try
+            {
+                Assert.False(error.IsError, error.ToString());
+                Assert.Equal(new[] { "Set Running", "Set Stopped", "Set complete" }, Enumerable.Range(0, 3).Select(_ => pushes.Next()));
+                Assert.Equal(2.5, ((DoubleValue)pushes.Returned).Value);
+            }
+            finally
+            {
+                client.UndeploySession(Controller, id);
+            }
+        }
+
+        [Fact]
         public void SequenceCommandsPauseResumeStepStopAndAbortOneSequence()
         {
             var pushes = new Pushes();
@@ -227,7 +245,7 @@ namespace ServerAPI.Tests
             string file = SequenceFile("Lost", "<Write Channel='Out' Value='1'/><Return Value='1'/>", "Targets/Controller/User Channels/Nowhere");
             client.GetAllDeployedSessions(out string[] before);
 
-            Error error = client.DeploySession(Controller, Session(false, "Lost", file), false, out string id);
+            Error error = client.DeploySession(Controller, Session(false, "Lost", file), true, out string id);
 
             Assert.Equal(new Error(ErrorCode.StimulusProfileSessionCompileError), error);
             Assert.Contains("Targets/Controller/User Channels/Nowhere", error.Source);

@@ -202,14 +202,14 @@ namespace ServerAPI.Tests
         }
 
         [Fact]
-        public void GetWaveformDtValuesGivesEachWaveformsDt()
+        public void EachDtIsPlacedAtItsOwnQueryWhateverThePathsForm()
         {
             var waveforms = Client(new Callback());
 
-            Error error = waveforms.GetWaveformDtValues(new[] { Spectrum, Vibration, Trace }, out double[] dt);
-
-            AssertNoError(error);
-            Assert.Equal(new[] { 0.005, 0.001, 0.01 }, dt);
+            AssertNoError(waveforms.GetWaveformDtValues(new[] { Spectrum, Vibration, Trace, Spectrum }, out double[] dt));
+            Assert.Equal(new[] { 0.005, 0.001, 0.01, 0.005 }, dt);
+            AssertNoError(waveforms.GetWaveformDtValues(new[] { "Controller/Waveforms/Pressure Trace" }, out dt));
+            Assert.Equal(new[] { 0.01 }, dt);
         }
 
         [Fact]

@@ -576,6 +576,11 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 return new Error(ErrorCode.VSFEErrorNoServerCallback);
             }
 
+            if (ret.IsError)
+            {
+                return ret;
+            }
+
             // the set should only be called on params from the selected target
             List<string> paramsToSet = new List<string>();
             List<DataArray> valuesToSet = new List<DataArray>();

@@ -537,6 +537,10 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 this.UndeploySession(targets, session_id);
                 session_id = string.Empty;
             }
+            else if (auto_start)
+            {
+                error = this.RunSession(targets, session_id);
+            }
 
             return error;
         }

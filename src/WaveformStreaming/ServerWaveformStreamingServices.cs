@@ -306,6 +306,7 @@ namespace NationalInstruments.VeriStand.ServerAPI.WaveformStreaming
             }
 
             var targetsToWaveforms = new Dictionary<string, List<WaveformQueryMetaData>>();
+            var queryPositions = new Dictionary<WaveformQueryMetaData, int>();
             foreach (var path in waveformPaths)
             {
                 var node = ServerSystemDefinitionLookup.TheInstance.LookupNode(path);
@@ -322,11 +323,13 @@ namespace NationalInstruments.VeriStand.ServerAPI.WaveformStreaming
                 {
                     targetsToWaveforms.Add(node.WaveformMetaData.m_targetIndexName, new List<WaveformQueryMetaData>());
                 }
-                targetsToWaveforms[node.WaveformMetaData.m_targetIndexName].Add(new WaveformQueryMetaData(
+                var query = new WaveformQueryMetaData(
                     node.WaveformMetaData.m_waveOffset,
                     node.WaveformMetaData.m_dataType,
                     node.WaveformMetaData.m_targetIndexName,
-                    node.Node.NodePath));
+                    node.Node.NodePath);
+                queryPositions.Add(query, queryPositions.Count);
+                targetsToWaveforms[node.WaveformMetaData.m_targetIndexName].Add(query);
             }
 
             dtValues = new double[waveformPaths.Length];
@@ -341,7 +344,7 @@ namespace NationalInstruments.VeriStand.ServerAPI.WaveformStreaming
                 int i = 0;
                 foreach(var currWFM in targetsToWaveforms[targetName])
                 {
-                    int pathIndex = Array.IndexOf(waveformPaths, currWFM.WaveformPath);
+                    int pathIndex = queryPositions[currWFM];
                     dtValues[pathIndex] = tempList[i++];
                 }
 
