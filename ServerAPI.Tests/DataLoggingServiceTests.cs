@@ -225,6 +225,18 @@ namespace ServerAPI.Tests
         }
 
         [Fact]
+        public void ASpecificationOfAnotherTypeIsRefusedAndNothingOfItIsBuilt()
+        {
+            var logging = TestGateway.Client<IDataLoggingServices>("DataLoggingServer", new LogCallback());
+            int built = Foreign.Built;
+            var stream = new MemoryStream();
+            new BinaryFormatter().Serialize(stream, new Foreign());
+
+            Assert.Equal(new Error(ErrorCode.UnknownCoreError), logging.StartDataLoggingSession("Foreign", stream.ToArray()));
+            Assert.Equal(built, Foreign.Built);
+        }
+
+        [Fact]
         public void UndeployingStopsAndClearsTheSessionsAndCallsNeedADeployment()
         {
             var callback = new LogCallback();

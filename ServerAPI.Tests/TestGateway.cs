@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
 using System.ServiceModel;
+using System.Threading;
 using NationalInstruments.VeriStand;
 using NationalInstruments.VeriStand.Contracts;
 using Xunit;
@@ -18,6 +20,16 @@ namespace ServerAPI.Tests
         public void OnGatewayStatusNotification(string status) { }
         public void OnGatewayErrorNotification(Error error) { }
         public void OnTargetStateChange(string target, byte state) { }
+    }
+
+    /// <summary>A serializable type that is no part of a specification; it counts the objects of it built.</summary>
+    [Serializable]
+    public class Foreign
+    {
+        public static int Built;
+
+        [OnDeserialized]
+        private void Count(StreamingContext context) => Interlocked.Increment(ref Built);
     }
 
     /// <summary>

@@ -7,6 +7,7 @@ using System.Threading;
 using NationalInstruments.VeriStand;
 using NationalInstruments.VeriStand.ClientAPI.WaveformStreaming;
 using NationalInstruments.VeriStand.Contracts.WaveformStreaming;
+using NationalInstruments.VeriStand.ServerAPI.WaveformStreaming;
 using NationalInstruments.VeriStand.SystemDefinitionAPI;
 using Xunit;
 
@@ -237,6 +238,46 @@ namespace ServerAPI.Tests
             Assert.Equal(noWaveform, waveforms.GetWaveformDtValues(new[] { "Targets/Controller/User Channels/Speed" }, out dt));
             Assert.Equal(new Error((ErrorCode)ServiceErrorCodes.WaveformStreamingInvalidStreamCondition),
                 waveforms.StartWaveformStreams(Specs(new StreamInRangeDBL(0, 1), Spectrum)));
+        }
+
+        [Fact]
+        public void AStreamWhoseStartTheEngineRefusedStartsAtTheNextStart()
+        {
+            var waveforms = Client(new Callback());
+            var service = TestGateway.Instance.Factory.GetIWaveformStreamingServiceCallbacks();
+            byte[] specs = Specs(new StreamFirstNSeconds(30), Vibration);
+            var refused = new Error((ErrorCode)ServiceErrorCodes.WaveformStreamingPathDoesNotExist);
+            DStartStopWaveformStreamSpecifications refuse = (streams, start) => refused;
+            int starts = 0;
+            DStartStopWaveformStreamSpecifications count = (streams, start) => { starts += start ? 1 : 0; return Error.NoError; };
+
+            service.EStartStopWaveformStreams += refuse;
+            Error error = waveforms.StartWaveformStreams(specs);
+            service.EStartStopWaveformStreams -= refuse;
+            service.EStartStopWaveformStreams += count;
+            try
+            {
+                Assert.Equal(refused, error);
+                AssertNoError(waveforms.StartWaveformStreams(specs));
+                Assert.Equal(1, starts);
+            }
+            finally
+            {
+                service.EStartStopWaveformStreams -= count;
+                waveforms.StopWaveformStreams(specs);
+            }
+        }
+
+        [Fact]
+        public void ASpecificationHoldingAnotherTypeIsRefusedAndNothingOfItIsBuilt()
+        {
+            var waveforms = Client(new Callback());
+            int built = Foreign.Built;
+
+            Error error = waveforms.StartWaveformStreams(Specs(new Foreign(), Trace));
+
+            Assert.Equal(new Error((ErrorCode)ServiceErrorCodes.WaveformStreamingDeserializationError), error);
+            Assert.Equal(built, Foreign.Built);
         }
 
         private class Tolerance : IEqualityComparer<double>

@@ -3,11 +3,13 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using NationalInstruments.VeriStand.ClientAPI;
 using NationalInstruments.VeriStand.ClientAPI.Logging;
 using NationalInstruments.VeriStand.Contracts;
 using NationalInstruments.VeriStand.Contracts.Logging;
+using NationalInstruments.VeriStand.ServerAPI.Implementation.Utility;
 using NationalInstruments.VeriStand.ServerAPI.Properties;
 
 namespace NationalInstruments.VeriStand.ServerAPI.Logging
@@ -198,11 +200,20 @@ namespace NationalInstruments.VeriStand.ServerAPI.Logging
       public Error StartDataLoggingSession(string sessionName, byte [] dataLoggingSpecification)
       {
          DataLoggingSpecification spec = null;
-         BinaryFormatter formatter = new BinaryFormatter();
+         // The binder reads the specification's own types only; bytes holding any other type give
+         // the deserialization error below.
+         BinaryFormatter formatter = new BinaryFormatter { Binder = new SpecificationBinder(typeof(DataLoggingSpecification)) };
          using (MemoryStream memStream = new MemoryStream(dataLoggingSpecification))
          {
             memStream.Position = 0L;
-            spec = formatter.Deserialize(memStream) as DataLoggingSpecification;
+            try
+            {
+               spec = formatter.Deserialize(memStream) as DataLoggingSpecification;
+            }
+            catch (SerializationException)
+            {
+               spec = null;
+            }
          }
 
          if (spec == null)
@@ -243,7 +254,10 @@ namespace NationalInstruments.VeriStand.ServerAPI.Logging
 
          lock (_sessionTableLock)
          {
-            var sessionData = _sessionTable[sessionName];
+            // The session may have been cleared by another caller while the stop handler ran.
+            LogSessionData sessionData;
+            if (!_sessionTable.TryGetValue(sessionName, out sessionData))
+               return new Error(ErrorCode.DataLoggingSessionDoesNotExistError, sessionName);
 
             logFilePaths = sessionData.CompletedLogFiles;
             logFilePaths = CheckForTemporaryLogFiles(logFilePaths, sessionData);
@@ -342,6 +356,7 @@ namespace NationalInstruments.VeriStand.ServerAPI.Logging
          if (!ServerSystemDefinitionLookup.TheInstance.ConfigurationDeployed)
          {
             sessionNames = new string[0];
+            return new Error(ErrorCode.NotDeployedError);
          }
 
          lock (_sessionTableLock)

@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.ServiceModel;
 using NationalInstruments.VeriStand.ClientAPI.WaveformStreaming;
 using NationalInstruments.VeriStand.ClientAPI;
 using NationalInstruments.VeriStand.Contracts.WaveformStreaming;
 using NationalInstruments.VeriStand.Contracts;
+using NationalInstruments.VeriStand.ServerAPI.Implementation.Utility;
 using NationalInstruments.VeriStand.ServerAPI.Properties;
 using NationalInstruments.VeriStand.SystemDefinitionAPI;
 using NationalInstruments.VeriStand.SystemStorage;
@@ -124,7 +126,24 @@ namespace NationalInstruments.VeriStand.ServerAPI.WaveformStreaming
                 }
             }
 
-            return FireStartStopStreamEvent(specsToLV, idsToLV, true);
+            error = FireStartStopStreamEvent(specsToLV, idsToLV, true);
+            if (error.IsError)
+            {
+                // The streams did not start: take back this request's uses, so a later start
+                // starts them again.
+                lock (_streamToUses)
+                {
+                    foreach (var spec in specifications)
+                    {
+                        if (_streamToUses.ContainsKey(spec) && --_streamToUses[spec] == 0)
+                        {
+                            _streamToUses.Remove(spec);
+                        }
+                    }
+                }
+            }
+
+            return error;
         }
 
         /// <summary>
@@ -254,30 +273,29 @@ namespace NationalInstruments.VeriStand.ServerAPI.WaveformStreaming
 
             bool hasSubscriber = true;
             Dictionary<UInt32, List<IWaveformStreamingServiceStatusCallback>> copy;
+            // The lock is held from the copy to its replacing the map, so a registration made
+            // meanwhile is not lost.
             lock (_idDictionaryLock)
             {
                 copy = _idToCallbacks.ToDictionary(entry => entry.Key, entry => entry.Value.ToList());
-            }
 
-            foreach (var spec in specifications)
-            {
-                UInt32 id = GetWaveformStreamSpecificationID(spec);
-                List<IWaveformStreamingServiceStatusCallback> callbacks;
-                hasSubscriber = copy.TryGetValue(id, out callbacks) && CallbackSessions<IWaveformStreamingServiceStatusCallback>.RemoveCaller(callbacks);
-                if (!hasSubscriber)
+                foreach (var spec in specifications)
                 {
-                    break;
+                    UInt32 id = GetWaveformStreamSpecificationID(spec);
+                    List<IWaveformStreamingServiceStatusCallback> callbacks;
+                    hasSubscriber = copy.TryGetValue(id, out callbacks) && CallbackSessions<IWaveformStreamingServiceStatusCallback>.RemoveCaller(callbacks);
+                    if (!hasSubscriber)
+                    {
+                        break;
+                    }
                 }
-            }
 
-            if (hasSubscriber)
-            {
-                lock (_idDictionaryLock)
+                if (hasSubscriber)
                 {
                     _idToCallbacks = copy;
-                }
 
-                return Error.NoError;
+                    return Error.NoError;
+                }
             }
 
             return new Error(new ArgumentException(Resources.WaveformDataNothingToUnregister));
@@ -426,7 +444,7 @@ namespace NationalInstruments.VeriStand.ServerAPI.WaveformStreaming
         {
             lock (_streamToUses)
             {
-                _streamToUses = new Dictionary<WaveformStreamSpecification, UInt32>(new WaveformStreamSpecification.EqualityComparer());
+                _streamToUses.Clear();
             }
         }
 
@@ -451,11 +469,20 @@ namespace NationalInstruments.VeriStand.ServerAPI.WaveformStreaming
 
         private Error DeserializeSpecifications(byte[] serializedSpecifications, out WaveformStreamSpecification[] deserializedSpecifications)
         {
-            var binaryFormatter = new BinaryFormatter();
+            // The binder reads the specifications' own types only; bytes holding any other type
+            // give the deserialization error below.
+            var binaryFormatter = new BinaryFormatter { Binder = new SpecificationBinder(typeof(WaveformStreamSpecification), typeof(StreamAllData)) };
             using (var ms = new MemoryStream(serializedSpecifications))
             {
                 ms.Position = 0;
-                deserializedSpecifications = binaryFormatter.Deserialize(ms) as WaveformStreamSpecification[];
+                try
+                {
+                    deserializedSpecifications = binaryFormatter.Deserialize(ms) as WaveformStreamSpecification[];
+                }
+                catch (SerializationException)
+                {
+                    deserializedSpecifications = null;
+                }
             }
 
             if (deserializedSpecifications == null)
