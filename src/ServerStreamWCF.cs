@@ -197,12 +197,15 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 }
                 catch (AddressAlreadyInUseException e)
                 {
+                    // The host that failed to open is faulted; abort it so it holds no listener.
+                    _host.Abort();
                     error = new Error(
                         (int)VeriStandServicesErrorCode.ServiceAlreadyExists,
                         String.Format("Port address conflict in the {0}. {1}", isGateway ? "Gateway Services Server" : "Project Server", e.Message));
                 }
                 catch (Exception exception)
                 {
+                    _host?.Abort();
                     UnRegisterService();
                     throw exception;
                 }

@@ -210,10 +210,13 @@ namespace NationalInstruments.VeriStand.ServerAPI
                     }
                     catch (AddressAlreadyInUseException exception)
                     {
+                        // The host that failed to open is faulted; abort it so it holds no listener.
+                        _host.Abort();
                         retVal = new Error(ErrorCodes.PortAddressInUse, string.Format("Port address conflict in the {0}. {1}", bServerServices ? "Gateway Services Server" : "Project Server", exception.Message));
                     }
                     catch (Exception ex)
                     {
+                        _host?.Abort();
                         UnRegisterService();
                         throw ex;
                     }
@@ -266,6 +269,8 @@ namespace NationalInstruments.VeriStand.ServerAPI
             {
                 _watchdog.Enabled = false;
                 _watchdog.Dispose();
+                // A new watchdog is made when the service is registered again.
+                _watchdog = null;
             }
 
             lock (Callbacks)
@@ -322,7 +327,10 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 {
                     Callbacks.Add(sessionId, OperationContext.Current.GetCallbackChannel<IServiceStatusCallback>());
                 }
-                _watchdog.Enabled = true;
+                if (_watchdog != null)
+                {
+                    _watchdog.Enabled = true;
+                }
             }
         }
 
@@ -342,7 +350,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 }
 
                 // Stop the watchdog if we don't have any connection left
-                if (Callbacks.Count == 0)
+                if (Callbacks.Count == 0 && _watchdog != null)
                 {
                     _watchdog.Enabled = false;
                 }

@@ -272,10 +272,13 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 }
                 catch (WCF.AddressAlreadyInUseException e)
                 {
+                    // The host that failed to open is faulted; abort it so it holds no listener.
+                    _host.Abort();
                     retVal = new NationalInstruments.VeriStand.Error(ErrorCode.ConfigurationBasedPortAlreadyInUse, String.Format("Port address conflict in the {0}. {1}", ((isServerService) ? "Gateway Services Server" : "Project Server"), e.Message));
                 }
                 catch (Exception e)
                 {
+                    _host?.Abort();
                     UnregisterService();
                     throw e;
                 }
@@ -350,6 +353,8 @@ namespace NationalInstruments.VeriStand.ServerAPI
             {
                 _watchdog.Enabled = false;
                 _watchdog.Dispose();
+                // A new watchdog is made when the service is registered again.
+                _watchdog = null;
             }
 
             // Inform subscribers that the services are closing
@@ -436,7 +441,10 @@ namespace NationalInstruments.VeriStand.ServerAPI
                     _callbacks.Add(sessionId, WCF.OperationContext.Current.GetCallbackChannel<IServiceStatusCallback>());
                 }
 
-                _watchdog.Enabled = true;
+                if (_watchdog != null)
+                {
+                    _watchdog.Enabled = true;
+                }
             }
         }
 
@@ -460,7 +468,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
             {
                 _callbacks.Remove(sessionId);
 
-                if (Callbacks.Count == 0)
+                if (Callbacks.Count == 0 && _watchdog != null)
                 {
                     _watchdog.Enabled = false;
                 }
