@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.ServiceModel;
 using NationalInstruments.VeriStand;
 using NationalInstruments.VeriStand.Contracts;
@@ -89,6 +90,30 @@ namespace ServerAPI.Tests
             Assert.Equal(("Targets/Controller/Alarms/Overheat", 1u, OilTemperature, "Shut Down", 5u, (byte)1), (overheat.FullName, overheat.GroupNumber, overheat.WatchChannel, overheat.ProcedureName, overheat.Priority, overheat.State));
             Assert.Equal((true, 100.0, true, -40.0), (overheat.HighLimitIsConstant, overheat.HighLimit, overheat.LowLimitIsConstant, overheat.LowLimit));
             Assert.Equal((false, "Targets/Controller/Alarm Channels/Oil Pressure Minimum", 0.2, ""), (pressure.LowLimitIsConstant, pressure.LowLimitChannelName, pressure.DelayDuration, pressure.ProcedureName));
+            Assert.Equal(overheat.FullName, Read(alarms, "/Overheat").FullName);
+        }
+
+        [Fact]
+        public void AnAlarmWithoutItsIndexIsChangedItselfAndNoOtherAlarm()
+        {
+            var engine = TestGateway.Instance.Engine;
+            string file = engine.FilePath;
+            string variant = Path.Combine(Path.GetTempPath(), "alarm-tests-no-index.xml");
+            File.WriteAllText(variant, File.ReadAllText(file).Replace("<Property Name=\"_AlarmIdx\" Type=\"U32\" Value=\"1\"/>", string.Empty));
+            engine.Undeploy();
+            Assert.Null(engine.Deploy(variant));
+            try
+            {
+                var alarms = Alarms();
+                Assert.False(alarms.SetEnabledState(Target, "Low Oil Pressure", false).IsError);
+
+                Assert.Equal(((byte)0, (byte)1), (Read(alarms, "Low Oil Pressure").State, Read(alarms, "Overheat").State));
+            }
+            finally
+            {
+                engine.Undeploy();
+                engine.Deploy(file);
+            }
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.ServiceModel;
 using NationalInstruments.VeriStand;
 using NationalInstruments.VeriStand.ClientAPI;
 using NationalInstruments.VeriStand.Contracts;
@@ -60,6 +61,30 @@ namespace ServerAPI.Tests
         }
 
         [Fact]
+        public void AMonitorWhoseClientWentAwayIsDroppedAndTheOthersStillGetTheirValues()
+        {
+            var gone = TestGateway.Client<IChannelServices>("ChannelServer", new Monitor());
+            var other = new Monitor();
+            var client = TestGateway.Client<IChannelServices>("ChannelServer", other);
+            Assert.False(gone.RegisterChannelValueMonitor(Level).IsError);
+            Assert.False(client.RegisterChannelValueMonitor(Level).IsError);
+            ((ICommunicationObject)gone).Abort();
+            try
+            {
+                foreach (double value in new[] { 11.25, 12.75 })
+                {
+                    Assert.False(_data.SetMultipleChannelValues(new[] { Level }, new[] { value }).IsError);
+                    Assert.True(other.Saw(Level, value, TimeSpan.FromSeconds(10)));
+                }
+            }
+            finally
+            {
+                client.UnRegisterChannelValueMonitor(Level);
+                ((ICommunicationObject)client).Abort();
+            }
+        }
+
+        [Fact]
         public void UnknownAndWriteOnlyChannelsCannotBeMonitored()
         {
             Assert.Equal(new Error(ErrorCode.ChannelNotFound), _channels.RegisterChannelValueMonitor("Targets/Nowhere"));
@@ -99,6 +124,17 @@ namespace ServerAPI.Tests
 
             Assert.Equal(new Error(VeriStandGatewayErrors.ChannelNotFound), _data.DeployUDPChannelStreamSession(new[] { "Targets/Nowhere" }, 10, false, "localhost", 47000, 0,
                 out address, out port, out size, out ids, out packets, out streams));
+        }
+
+        [Fact]
+        public void AStreamThatFailsOnTheFirstOfTwoTargetsReportsTheFailure()
+        {
+            // The disabled target Bench comes first, so its failure is followed by the controller's success.
+            Error error = _data.DeployUDPChannelStreamSession(new[] { "Targets/Bench/System Channels/System Time", Level }, double.PositiveInfinity, false, "localhost", 47000, 0,
+                out string address, out ushort port, out int size, out int[] ids, out int[] packets, out long[] streams);
+            _data.UndeployUDPChannelStreamSession(streams);
+
+            Assert.Equal(new Error(VeriStandGatewayErrors.TargetNotFound), error);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using NationalInstruments.VeriStand;
 using NationalInstruments.VeriStand.ClientAPI;
+using NationalInstruments.VeriStand.Compiler;
 using NationalInstruments.VeriStand.Contracts;
 using Xunit;
 
@@ -253,6 +254,7 @@ namespace ServerAPI.Tests
             Assert.Null(arrays[0]);
             Assert.NotNull(arrays[1]);
             Assert.Equal(new Error(VeriStandGatewayErrors.UnmappedAlias), _data.GetChannelVectorValues("Unmapped", out uint rows, out uint cols, out double[] values));
+            Assert.Equal(new Error(VeriStandGatewayErrors.UnmappedAlias), _data.GetChannelVectorValues("PressureTrace", out rows, out cols, out values));
             Assert.Equal(new Error(VeriStandGatewayErrors.ChannelNotFound), _data.GetMultipleChannelValues(new[] { "Targets/Nowhere" }, out values));
             Assert.Equal(new Error(VeriStandGatewayErrors.AliasNotMapped), _data.SetMultipleChannelValues(new[] { "Unmapped" }, new[] { 1.0 }));
             Assert.Equal(new Error(VeriStandGatewayErrors.NoWritableChannels), _data.SetMultipleChannelValues(new[] { Pressure }, new[] { 1.0 }));
@@ -278,7 +280,31 @@ namespace ServerAPI.Tests
             Assert.Equal(Level, channels[Array.IndexOf(aliases, "TankLevel")]);
             Assert.Contains("Unmapped", aliases);
 
-            Assert.Equal(Pressure, TestGateway.Instance.Factory.GetIDataServiceCallbacks().LookupChannelNameFromId("Controller", 45));
+            var host = TestGateway.Instance.Factory.GetIDataServiceCallbacks();
+            Assert.Equal(Pressure, host.LookupChannelNameFromId("Controller", 45));
+            // An element of the matrix asked for first names no channel (the lookup throws), and
+            // takes the matrix's name once the matrix's own offset was asked for.
+            try
+            {
+                host.LookupChannelNameFromId("Controller", 43);
+            }
+            catch (NullReferenceException)
+            {
+            }
+            Assert.Equal(Matrix, host.LookupChannelNameFromId("Controller", 41));
+            Assert.Equal(Matrix, host.LookupChannelNameFromId("Controller", 43));
+        }
+
+        [Fact]
+        public void TheDeployedRootHandedOverAgainKeepsItsTargetsAndTheirStates()
+        {
+            var engine = TestGateway.Instance.Engine;
+
+            TestGateway.Instance.Factory.SetSystemDefinitionLookupTable(engine.Root, new SystemStorageCompiler(engine.Root));
+
+            Assert.False(_data.GetTargetStates(out string[] targets, out TargetState[] states, out string[] systems).IsError);
+            Assert.Equal(new[] { "Controller", "Bench" }, targets);
+            Assert.Equal(TargetState.Active, states[0]);
         }
     }
 }

@@ -255,6 +255,30 @@ namespace ServerAPI.Tests
         }
 
         [Fact]
+        public void AFailedCompilationUnregistersTheChannelSessionsItRegisteredOnOtherTargets()
+        {
+            var client = Client(new Pushes());
+            var engine = TestGateway.Instance.Engine;
+            EngineTarget bench = engine.FindTarget("Bench");
+            string file = Path.Combine(Path.GetTempPath(), "session-tests-Remote.xml");
+            File.WriteAllText(file, "<Sequence Name='Remote' ReturnType='Double'><Channels><Channel Name='Time' Path='Targets/Bench/System Channels/System Time'/>"
+                + "<Channel Name='Lost' Path='Targets/Controller/User Channels/Nowhere'/></Channels><Steps><Return Value='1'/></Steps></Sequence>");
+            int sessions = engine.DataSessionCount;
+            engine.SetTargetState(bench, NationalInstruments.VeriStand.ClientAPI.TargetState.Active);
+            try
+            {
+                Error error = client.DeploySession(Controller, Session(false, "Remote", file), false, out string id);
+
+                Assert.Equal(new Error(ErrorCode.StimulusProfileSessionCompileError), error);
+                Assert.Equal(sessions, engine.DataSessionCount);
+            }
+            finally
+            {
+                engine.SetTargetState(bench, NationalInstruments.VeriStand.ClientAPI.TargetState.Stopped);
+            }
+        }
+
+        [Fact]
         public void UnknownSessionsSequencesAndChannelsGiveTheirErrors()
         {
             var client = Client(new Pushes());

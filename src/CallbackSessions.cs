@@ -13,6 +13,8 @@ namespace NationalInstruments.VeriStand.ServerAPI
     {
         internal static readonly CallbackSessions<T> Comparer = new CallbackSessions<T>();
 
+        private static readonly ConditionalWeakTable<T, string> Ids = new ConditionalWeakTable<T, string>();
+
         /// <summary>Removes the first subscriber of the calling client's session.</summary>
         /// <returns>True if one was removed.</returns>
         internal static bool RemoveCaller(List<T> subscribers)
@@ -37,7 +39,8 @@ namespace NationalInstruments.VeriStand.ServerAPI
 
         private static string Id(T callback)
         {
-            return (callback as IContextChannel)?.SessionId;
+            // The id is kept from the first look: a channel that was aborted no longer tells it.
+            return callback == null ? null : Ids.GetValue(callback, c => (c as IContextChannel)?.SessionId);
         }
     }
 }

@@ -343,11 +343,22 @@ namespace NationalInstruments.VeriStand.ServerAPI
                         int[] data_ids = new int[0];
                         int packet_id;
                         long streamId;
-                        // status is overwritten on every target, so only the last target's result
-                        // is reported, even if an earlier deploy failed.
-                        this.EDeployUDPChannelStreamSession(entry.Key, offsets, step, multicast, address, port, byteOrder, out data_ids, out packet_id, out streamId, out status, out status_address);
+                        int targetStatus;
+                        string targetStatusAddress;
+                        this.EDeployUDPChannelStreamSession(entry.Key, offsets, step, multicast, address, port, byteOrder, out data_ids, out packet_id, out streamId, out targetStatus, out targetStatusAddress);
+                        // The first error is kept, so a later target's success does not hide it.
+                        if (status >= 0 && targetStatus != 0)
+                        {
+                            status = targetStatus;
+                            status_address = targetStatusAddress;
+                        }
 
                         ids.Add(streamId);
+                        // A target whose stream failed hands back no ids to map.
+                        if (targetStatus < 0)
+                        {
+                            continue;
+                        }
 
                         // data_ids is aligned with offsets, so the id for entry.Value[i] sits at i
                         // + 1, just after the system time slot. The nested scan sets the id for
@@ -372,8 +383,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
                     }
 
                     streamIds = ids.ToArray();
-                    // Returned even when no stream failed in a way that stopped the loop, so the
-                    // caller sees the status of the last target deployed.
+                    // Every target is deployed; the caller sees the first error of any of them.
                     return new Error((uint)status, status_address);
                 }
                 return Error.NoError;
@@ -1046,11 +1056,10 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 returnError = new Error(VeriStandGatewayErrors.NotDeployed);
             }
 
-            // A length mismatch is recorded but the loop still indexes values by the channel
-            // index, so a shorter values array throws.
+            // A length mismatch ends the call, as the loop indexes values by the channel index.
             if (channels.Length != values.Length)
             {
-                returnError = new Error(VeriStandGatewayErrors.IncorrectChannelSize);
+                return new Error(VeriStandGatewayErrors.IncorrectChannelSize);
             }
 
             var approvedMetaData = new List<ResolvedChannelMetaData>();

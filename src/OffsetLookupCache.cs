@@ -95,12 +95,12 @@ namespace NationalInstruments.VeriStand.ServerAPI
                             {
                                 var metaData = data.ChannelMetaData;
                                 // A 2x3 channel at offset 10 fills offsets 10 to 15, so lookups of
-                                // any element hit this channel. Add throws if any of those offsets
-                                // is already cached.
+                                // any element hit this channel. An element offset looked up
+                                // before, and cached as a miss, is replaced.
                                 int elementCount = metaData.m_colDim * metaData.m_rowDim;
                                 for (int i = 0; i < elementCount; i++)
                                 {
-                                    _cache[targetName].Add(offset + i, data);
+                                    _cache[targetName][offset + i] = data;
                                 }
                             }
                             else

@@ -32,10 +32,10 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 }
                 else if (node is AliasType)
                 {
-                    // An alias takes the channel metadata of the channel it refers to. If the
-                    // target is not a ChannelType, the "as" cast hands null to the constructor.
+                    // An alias takes the channel metadata of the channel it refers to. An alias
+                    // that refers to no node, or to a node that is not a channel, gets none.
                     var resolvedNode = data.LookupAliasChannel(node as AliasType);
-                    if (resolvedNode != null)
+                    if (resolvedNode is ChannelType)
                     {
                         data._metaDataField = new ResolvedChannelMetaData(resolvedNode as ChannelType);
                     }
@@ -161,8 +161,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
     }
 
     /// <summary>
-    /// Any ID not found stays at UInt32.MaxValue, provided the getters leave the field alone on
-    /// failure.
+    /// Any ID not found stays at UInt32.MaxValue.
     /// </summary>
     internal class ResolvedAlarmMetaData
     {
@@ -189,10 +188,19 @@ namespace NationalInstruments.VeriStand.ServerAPI
             {
                 this.m_fullName = alarm.NodePath;
                 this.m_name = alarm.Name;
-                // get properties
-                alarm.GetU32Property(K_SYS_ALARM_INDX_PROP_FIELD, out this.m_alarmID);
-                alarm.GetU32Property(K_SYS_ALARM_GRP_INDX_PROP_FIELD, out this.m_groupID);
-                alarm.GetU32Property(K_ALARM_GRP_DATA_PROP_FIELD, out this.m_groupNumber);
+                // get properties; a property the alarm lacks leaves its ID unset
+                if (!alarm.GetU32Property(K_SYS_ALARM_INDX_PROP_FIELD, out this.m_alarmID))
+                {
+                    this.m_alarmID = UInt32.MaxValue;
+                }
+                if (!alarm.GetU32Property(K_SYS_ALARM_GRP_INDX_PROP_FIELD, out this.m_groupID))
+                {
+                    this.m_groupID = UInt32.MaxValue;
+                }
+                if (!alarm.GetU32Property(K_ALARM_GRP_DATA_PROP_FIELD, out this.m_groupNumber))
+                {
+                    this.m_groupNumber = UInt32.MaxValue;
+                }
             }
         }
     }

@@ -406,9 +406,10 @@ namespace NationalInstruments.VeriStand.ServerAPI
                                 {
                                     callback.Key.OnChannelValueChangeNotification(callback.Value);
                                 }
-                                catch (CommunicationException)
+                                catch (Exception e) when (e is CommunicationException || e is TimeoutException || e is ObjectDisposedException)
                                 {
-                                    // there was a communication problem removing this callback from all lists
+                                    // there was a communication problem (the call failed, timed out or
+                                    // met a closed channel) removing this callback from all lists
                                     callbacksToDelete.Add(callback.Key);
 
                                     List<int> targetIndicesToDelete = new List<int>();

@@ -132,6 +132,9 @@ namespace NationalInstruments.VeriStand.ServerAPI
                         //checksum is invalid
                         if (!message.FileInfo.Checksum.SequenceEqual(md5.Hash))
                         {
+                            // The corrupted file is not left in the store.
+                            fileToSave.Dispose();
+                            File.Delete(newFilePath);
                             return new FileReceivedInfo()
                             {
                                 FileName = message.FileInfo.FileName,

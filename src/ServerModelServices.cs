@@ -716,11 +716,14 @@ namespace NationalInstruments.VeriStand.ServerAPI
             {
                 // retrieve all parameters and also update subscribers of global parameter changes for this target
                 GetParametersList(target, out parameterNames);
-                // With no parameters, the earlier single-parameter results stay in
-                // singleParamRetrievalResults and are sent along with the empty name list.
+                // With no parameters, no values are sent along with the empty name list.
                 if (parameterNames.Length > 0)
                 {
                     GetMultipleParameterDataArrayValues(target, parameterNames, out singleParamRetrievalResults);
+                }
+                else
+                {
+                    singleParamRetrievalResults = new DataArray[0];
                 }
    
                 foreach (var subscriber in _globalSubscribers)

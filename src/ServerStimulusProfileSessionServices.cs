@@ -400,6 +400,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
             // Compile to the targets
             for (var sequenceIndex = 0; sequenceIndex < session_data.SequenceCalls.Length; sequenceIndex++)
             {
+                ChannelInfoInterface channelInterface = null;
                 try
                 {
                     string sequencePath;
@@ -427,13 +428,9 @@ namespace NationalInstruments.VeriStand.ServerAPI
                         sequencePath = session_data.SequenceCalls[sequenceIndex].SequencePath;
                     }
 
-                    var channelInterface = new ChannelInfoInterface(this, session_data.SequenceCalls[sequenceIndex].Target);
+                    channelInterface = new ChannelInfoInterface(this, session_data.SequenceCalls[sequenceIndex].Target);
 
                     var parser = new RealTimeSequenceDefinitionApi.Compiler(sequencePath, session_data.SequenceCalls[sequenceIndex].Debug, new Dictionary<string, RealTimeSequence>(), channelInterface, true);
-                    // This reads the reflective memory sessions right after the compiler is built.
-                    // Any that were registered by channel lookups during compilation are then kept
-                    // with this session and unregistered on undeploy.
-                    session_ids.AddRange(channelInterface.ReflectiveMemorySessions);
 
                     foreach (var paramAssignment in session_data.SequenceCalls[sequenceIndex].ParameterAssignments)
                     {
@@ -504,6 +501,16 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 catch (Exception exception)
                 {
                     error = new Error(ErrorCode.StimulusProfileSessionCustomDeploymentError, exception.Message);
+                }
+                finally
+                {
+                    // The reflective memory sessions that channel lookups registered during
+                    // compilation, also when compilation failed, are kept with this session and
+                    // unregistered on undeploy.
+                    if (channelInterface != null)
+                    {
+                        session_ids.AddRange(channelInterface.ReflectiveMemorySessions);
+                    }
                 }
 
                 // Deployment stops at the first failing sequence. Sequences deployed earlier stay

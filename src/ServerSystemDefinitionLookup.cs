@@ -52,7 +52,9 @@ namespace NationalInstruments.VeriStand.ServerAPI
         // Compiled parameter data
         private ModelDataCache _model_data;
 
-        // look up tables for commonly requested nodes
+        // look up tables for commonly requested nodes, read and filled by the services' threads
+        // under their own lock
+        private object _resolvedPathsLock = new object();
         private Dictionary<string,ResolvedNodeData> _resolvedPaths;
         private Dictionary<string, Dictionary<string, string>> _targetAlarmList;
 
@@ -108,16 +110,19 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 _targetSection = null;
 
                 // clear any cached resolved nodes
-                _resolvedPaths.Clear();
-                _targetAlarmList.Clear();
-
-                if (_nodePathToAliasMap != null)
+                lock (_resolvedPathsLock)
                 {
-                    _nodePathToAliasMap.Clear();
+                    _resolvedPaths.Clear();
+                    _targetAlarmList.Clear();
+
+                    if (_nodePathToAliasMap != null)
+                    {
+                        _nodePathToAliasMap.Clear();
+                    }
+                    // Set to null instead of left empty, so the next LookupChannelAlias rebuilds the
+                    // map from the new alias section.
+                    _nodePathToAliasMap = null;
                 }
-                // Set to null instead of left empty, so the next LookupChannelAlias rebuilds the
-                // map from the new alias section.
-                _nodePathToAliasMap = null;
 
                 lock (_faultIDLock)
                 {
@@ -136,7 +141,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 }
             }
 
-            if( root != null )
+            if( configReset && root != null )
             {
                 _sysdef_root = root;
 
@@ -382,9 +387,8 @@ namespace NationalInstruments.VeriStand.ServerAPI
         {
             if( ((object)_sysdef_root) != null )
             {
-                // Dictionary.Add throws on a duplicate path, such as an alarm path already cached
-                // under a name spelled differently.
-                _resolvedPaths.Add( nodepath, toCache );
+                // An alarm path already cached under a name spelled differently is replaced.
+                _resolvedPaths[nodepath] = toCache;
             }
         }
 
@@ -417,21 +421,24 @@ namespace NationalInstruments.VeriStand.ServerAPI
 
             ResolvedNodeData resolved_node = null;
 
-            // Check to see if already in cache
-            if (!LookupInCache(nodepath, out resolved_node))
+            lock (_resolvedPathsLock)
             {
-                // resolve the path
-                BaseNodeType found_node = null;
-                found_node = ResolveNodeFromPath(nodepath);
+                // Check to see if already in cache
+                if (!LookupInCache(nodepath, out resolved_node))
+                {
+                    // resolve the path
+                    BaseNodeType found_node = null;
+                    found_node = ResolveNodeFromPath(nodepath);
 
-                if( found_node == null )
-                    return null;
+                    if( found_node == null )
+                        return null;
 
-                // get the resolved node data
-                resolved_node = ResolvedNodeData.CreateInstance( found_node );
+                    // get the resolved node data
+                    resolved_node = ResolvedNodeData.CreateInstance( found_node );
 
-                // store it off
-                AddResultToCache(nodepath, resolved_node);
+                    // store it off
+                    AddResultToCache(nodepath, resolved_node);
+                }
             }
 
             return resolved_node;
@@ -444,35 +451,38 @@ namespace NationalInstruments.VeriStand.ServerAPI
 
             ResolvedNodeData resolved_node = null;
 
-            // Check to see if already in cache
-            if ( !LookupAlarmByNameInCache(targetName, alarmName, out resolved_node) )
+            lock (_resolvedPathsLock)
             {
-                BaseNodeType target = FindTarget(targetName);
-
-                // An unknown target or an alarm that is not found gives null and caches nothing.
-                if (target != null)
+                // Check to see if already in cache
+                if ( !LookupAlarmByNameInCache(targetName, alarmName, out resolved_node) )
                 {
-                    // Keyed by the stored target name; the later Add uses targetName, which is
-                    // equal because FindTarget matches names exactly.
-                    if( !_targetAlarmList.ContainsKey(target.Name) )
+                    BaseNodeType target = FindTarget(targetName);
+
+                    // An unknown target or an alarm that is not found gives null and caches nothing.
+                    if (target != null)
                     {
-                        _targetAlarmList.Add(target.Name, new Dictionary<string, string>());
-                    }
+                        // Keyed by the stored target name; the later Add uses targetName, which is
+                        // equal because FindTarget matches names exactly.
+                        if( !_targetAlarmList.ContainsKey(target.Name) )
+                        {
+                            _targetAlarmList.Add(target.Name, new Dictionary<string, string>());
+                        }
 
-                    // get the alarm configuration section
-                    BaseNodeType alert_config = target.FindNodeMatchGUID("03D3B782-1485-13A6-56F58B35B6CBA484", false)[0];
+                        // get the alarm configuration section
+                        BaseNodeType alert_config = target.FindNodeMatchGUID("03D3B782-1485-13A6-56F58B35B6CBA484", false)[0];
 
-                    BaseNodeType alarm_node;
-                    if (alert_config.FindNode(StringArrayToNodePathUtils.NodePathToStringArray(alarmName), out alarm_node))
-                    {
-                        // get the resolved node data
-                        resolved_node = ResolvedNodeData.CreateInstance(alarm_node);
+                        BaseNodeType alarm_node;
+                        if (alert_config.FindNode(StringArrayToNodePathUtils.NodePathToStringArray(alarmName), out alarm_node))
+                        {
+                            // get the resolved node data
+                            resolved_node = ResolvedNodeData.CreateInstance(alarm_node);
 
-                        // store it off
-                        AddResultToCache(alarm_node.NodePath, resolved_node);
-                        // The alarm is cached under the name the caller used, so later lookups
-                        // with that name skip the tree search.
-                        _targetAlarmList[targetName].Add(alarmName, alarm_node.NodePath);
+                            // store it off
+                            AddResultToCache(alarm_node.NodePath, resolved_node);
+                            // The alarm is cached under the name the caller used, so later lookups
+                            // with that name skip the tree search.
+                            _targetAlarmList[targetName].Add(alarmName, alarm_node.NodePath);
+                        }
                     }
                 }
             }
@@ -499,24 +509,27 @@ namespace NationalInstruments.VeriStand.ServerAPI
         internal bool LookupChannelAlias( string channelPath, out string aliasName )
         {
             // The map is built lazily on first use and kept until the root changes.
-            if( _nodePathToAliasMap == null )
+            lock (_resolvedPathsLock)
             {
-                _nodePathToAliasMap = new Dictionary<string, string>();
-
-                BaseNodeType[] aliases = AliasSection.FindNodeMatchGUID( "2c11e122-dad9-44da-989c-a66ff203fa31", true );
-                foreach( BaseNodeType a in aliases )
+                if( _nodePathToAliasMap == null )
                 {
-                    string channelPathRef;
-                    a.GetDependentNodeValue( ResolvedNodeData.K_ALIAS_REF_PROP_ID, out channelPathRef );
-                    // When several aliases refer to the same channel, only the first one found is
-                    // kept.
-                    if( !_nodePathToAliasMap.ContainsKey( channelPathRef ) )
-                        _nodePathToAliasMap.Add( channelPathRef, a.NodePath );
-                }
-            }
+                    _nodePathToAliasMap = new Dictionary<string, string>();
 
-            // do look up
-            return _nodePathToAliasMap.TryGetValue( channelPath, out aliasName );
+                    BaseNodeType[] aliases = AliasSection.FindNodeMatchGUID( "2c11e122-dad9-44da-989c-a66ff203fa31", true );
+                    foreach( BaseNodeType a in aliases )
+                    {
+                        string channelPathRef;
+                        a.GetDependentNodeValue( ResolvedNodeData.K_ALIAS_REF_PROP_ID, out channelPathRef );
+                        // When several aliases refer to the same channel, only the first one found is
+                        // kept.
+                        if( !_nodePathToAliasMap.ContainsKey( channelPathRef ) )
+                            _nodePathToAliasMap.Add( channelPathRef, a.NodePath );
+                    }
+                }
+
+                // do look up
+                return _nodePathToAliasMap.TryGetValue( channelPath, out aliasName );
+            }
         }
 
         internal Error GetModelNames( string target, out String[] model_names )

@@ -348,6 +348,18 @@ namespace Gateway
             }
         }
 
+        /// <summary>The number of registered data sessions.</summary>
+        public int DataSessionCount
+        {
+            get
+            {
+                lock (Sync)
+                {
+                    return _dataSessions.Count;
+                }
+            }
+        }
+
         /// <summary>Unregisters data sessions.</summary>
         public Error UnregisterDataSessions(ulong[] ids)
         {
