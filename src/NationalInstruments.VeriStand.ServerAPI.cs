@@ -12,12 +12,6 @@ using NationalInstruments.VeriStand.ServerAPI.Logging;
 
 namespace NationalInstruments.VeriStand.ServerAPI
 {
-    #region callback delegates
-
-
-    #endregion
-
-
     /// <summary>
     /// Singleton WCF service that validates client requests against the deployed system definition
     /// and forwards the real work to handlers subscribed to its events. Most operations treat a
@@ -707,64 +701,61 @@ namespace NationalInstruments.VeriStand.ServerAPI
             if (!ServerSystemDefinitionLookup.TheInstance.ConfigurationDeployed) { return new Error(VeriStandGatewayErrors.NotDeployed); }
 
             int arrayLength = names.Length;
-            // Only the first targetCount slots of these arrays are filled; the rest stay 0 but are
-            // still passed to the handler.
-            int[] node_target_offsets = new int[arrayLength];
+            // Only the first selectedCount slots of these arrays are filled; the rest stay 0 but
+            // are still passed to the handler.
+            int[] node_target_indexes = new int[arrayLength];
             int[] node_offsets = new int[arrayLength];
             int[] rowDims = new int[arrayLength];
             int[] colDims = new int[arrayLength];
-            int targetCount = 0;
+            int selectedCount = 0;
             // Starts at -1 because it is incremented before use, making it the zero-based index
             // into names.
-            int writeableCount = -1;
+            int channelIndex = -1;
             int bufferSizeNeeded = 0;
             List<int> deselectedIndexes = new List<int>();
             string invalidChannelError = string.Empty;
             ErrorCode invalidChannelCode = VeriStandGatewayErrors.NoReadableChannels;
             foreach (var channel in names)
             {
-                writeableCount++;
+                channelIndex++;
                 ResolvedNodeData node = ServerSystemDefinitionLookup.TheInstance.LookupNode(channel);
                 if (node == null)
                 {
                     invalidChannelError = this.AppendChannel(invalidChannelError, channel);
-                    deselectedIndexes.Add(writeableCount);
+                    deselectedIndexes.Add(channelIndex);
                     invalidChannelCode = VeriStandGatewayErrors.ChannelNotFound;
                     continue;
                 }
                 if (node.ChannelMetaData == null)
                 {
                     invalidChannelError = this.AppendChannel(invalidChannelError, channel);
-                    deselectedIndexes.Add(writeableCount);
+                    deselectedIndexes.Add(channelIndex);
                     invalidChannelCode = VeriStandGatewayErrors.UnmappedAlias;
                     continue;
                 }
                 if (!node.ChannelMetaData.m_isReadable)
                 {
                     invalidChannelError = this.AppendChannel(invalidChannelError, channel);
-                    deselectedIndexes.Add(writeableCount);
+                    deselectedIndexes.Add(channelIndex);
                     invalidChannelCode = VeriStandGatewayErrors.NoReadableChannels;
                     continue;
                 }
 
-                node_target_offsets[targetCount] = node.ChannelMetaData.m_targetIndex;
-                node_offsets[targetCount] = node.ChannelMetaData.m_dataOffset;
-                // The variable names are swapped relative to their contents, but the stored pair
-                // is still row dimension into rowDims and column dimension into colDims. The
-                // buffer size uses only the product, so the swap has no effect.
-                int colDim = node.ChannelMetaData.m_rowDim;
-                int rowDim = node.ChannelMetaData.m_colDim;
-                rowDims[targetCount] = colDim;
-                colDims[targetCount] = rowDim;
-                bufferSizeNeeded += (int)(rowDim * colDim);
-                targetCount++;
+                node_target_indexes[selectedCount] = node.ChannelMetaData.m_targetIndex;
+                node_offsets[selectedCount] = node.ChannelMetaData.m_dataOffset;
+                int rowDim = node.ChannelMetaData.m_rowDim;
+                int colDim = node.ChannelMetaData.m_colDim;
+                rowDims[selectedCount] = rowDim;
+                colDims[selectedCount] = colDim;
+                bufferSizeNeeded += rowDim * colDim;
+                selectedCount++;
             }
 
             var callbackDelegate = this.EGetChannelValues;
             if (callbackDelegate != null)
             {
                 double[] buffer = new double[0];
-                callbackDelegate(node_target_offsets, node_offsets, rowDims, colDims, bufferSizeNeeded, out buffer);
+                callbackDelegate(node_target_indexes, node_offsets, rowDims, colDims, bufferSizeNeeded, out buffer);
                 // The handler must return exactly the sum of rows times columns over the accepted
                 // channels, laid out flat in the same order.
                 if (buffer.Length != bufferSizeNeeded)
@@ -783,7 +774,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
                         continue;
                     }
                     var data = new DataArray();
-                    int flatLength = (int)(rowDims[selectedIndex] * colDims[selectedIndex]);
+                    int flatLength = rowDims[selectedIndex] * colDims[selectedIndex];
                     // Scalars are returned with Dim null; callers such as GetChannelVectorValues
                     // treat null as 1 by 1.
                     if (flatLength == 1)
@@ -1557,10 +1548,10 @@ namespace NationalInstruments.VeriStand.ServerAPI
                                     {
                                         if (prop.Contains(@"Calibration File"))
                                         {
-                                            string path, relativePath, tmp3, tmp4, tmp5;
-                                            bool tmp6;
+                                            string path, relativePath, fileName, extension, directory;
+                                            bool exists;
                                             DependentFilePropertyType type;
-                                            rtSeqRoot.GetDependentFileValue(prop, out path, out type, out relativePath, out tmp6, out tmp3, out tmp5, out tmp4);
+                                            rtSeqRoot.GetDependentFileValue(prop, out path, out type, out relativePath, out exists, out fileName, out directory, out extension);
                                             if (type != DependentFilePropertyType.Absolute)
                                             {
                                                 // resolve the relative path
