@@ -177,8 +177,8 @@ namespace NationalInstruments.VeriStand.ServerAPI
             TargetModelData target_data = m_target_data[target];
             List<string> param_name_list = new List<string>();
             // Parameters are collected by traversing each model's node tree with this GUID filter.
-            const string GUID = "03D3B9A5-1485-13A6-56C6D6209A7E7998";
-            TravNdMatchGUIDFilter filter = new TravNdMatchGUIDFilter(new string[] { GUID });
+            const string PARAMETER = "03D3B9A5-1485-13A6-56C6D6209A7E7998";
+            TravNdMatchGUIDFilter filter = new TravNdMatchGUIDFilter(new string[] { PARAMETER });
             foreach (string model in target_data.m_models.Keys)
             {
                 using (var iter = new TraverseNodes(TraversalMode.Alias, target_data.m_models[model].m_mdl_ref, filter))
@@ -268,7 +268,6 @@ namespace NationalInstruments.VeriStand.ServerAPI
         internal Error GetModelExecutionData(string target, string model, out int target_index, out int cmd_offset, out int time_offset, out int status_offset)
         {
             target_index = cmd_offset = time_offset = status_offset = -1;
-            Error retval;
             if (!m_target_data.ContainsKey(target))
             {
                 return new Error(ServerResources.ServerError_CouldNotFindX, string.Format(CultureInfo.CurrentCulture, "Could not find {0} '{1}'", "target", target));
@@ -287,16 +286,13 @@ namespace NationalInstruments.VeriStand.ServerAPI
             model_data.m_time_ref.GetI32Property(ResolvedChannelMetaData.K_DATA_OFFSET, out time_offset);
             model_data.m_status_ref.GetI32Property(ResolvedChannelMetaData.K_DATA_OFFSET, out status_offset);
 
-            retval = Error.NoError;
-
-            return retval;
+            return Error.NoError;
         }
 
         internal Error GetModelPath(string target, string model, out string model_path)
         {
             model_path = String.Empty;
 
-            Error retval;
             if (!m_target_data.ContainsKey(target))
             {
                 return new Error(ServerResources.ServerError_CouldNotFindX, string.Format(CultureInfo.CurrentCulture, "Could not find {0} '{1}'", "target", target));
@@ -312,9 +308,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
             var model_data = target_data.m_models[model];
             model_path = model_data.m_mdl_ref.NodePath;
 
-            retval = Error.NoError;
-
-            return retval;
+            return Error.NoError;
         }
 
         /// <summary>

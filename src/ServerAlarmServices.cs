@@ -394,26 +394,26 @@ namespace NationalInstruments.VeriStand.ServerAPI
             if (null != EGetAlarmsInfo)
             {
                 // Inform the dss server that we want to fetch much information regarding a set of alarms
-                double[] calWatchChannelMapIndices;
-                byte[] highLimitIsConstant;
-                byte[] lowLimitIsConstant;
-                double[] highLimitMapCalIndices;
-                double[] lowLimitMapCalIndices;
+                double[] watchChannelIndices;
+                byte[] highLimitModes;
+                byte[] lowLimitModes;
+                double[] highLimits;
+                double[] lowLimits;
                 double[] delayDurations;
                 double[] tripValues;
-                int[] delayMapCalIndices;
+                int[] procedureIndices;
                 UInt32[] priorities;
                 byte[] states;
                 byte[] modes;
                 bool[] setStates;
-                double[] setDelayMapCalValues;
-                double[] setTimestampsMapIndices;
+                double[] setFlagValues;
+                double[] setFlagTimes;
                 bool[] ackedStates;
-                double[] ackedDelayMapCalValues;
-                double[] ackedTimestampMapIndices;
+                double[] ackedFlagValues;
+                double[] ackedFlagTimes;
                 bool[] clearedStates;
-                double[] clearedDelayMapCalValues;
-                double[] clearedTimestampMapIndices;
+                double[] clearedFlagValues;
+                double[] clearedFlagTimes;
 
                 // The engine reports timestamps as seconds since 1904-01-01 UTC; they are added to
                 // this base, converted to local time. Example: 3,600,000,000 seconds lands in
@@ -421,12 +421,12 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 var ts = new DateTime(1904, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToLocalTime();
 
                 error = EGetAlarmsInfo(targetNode.Name, groupIndices, dataIndicies, timeout, 
-                    out calWatchChannelMapIndices, out highLimitIsConstant, out lowLimitIsConstant,
-                    out highLimitMapCalIndices, out lowLimitMapCalIndices, out delayDurations,
-                    out tripValues, out delayMapCalIndices, out priorities, out states, out modes,
-                    out setStates, out setDelayMapCalValues, out setTimestampsMapIndices, 
-                    out ackedStates, out ackedDelayMapCalValues, out ackedTimestampMapIndices, 
-                    out clearedStates, out clearedDelayMapCalValues, out clearedTimestampMapIndices);
+                    out watchChannelIndices, out highLimitModes, out lowLimitModes,
+                    out highLimits, out lowLimits, out delayDurations,
+                    out tripValues, out procedureIndices, out priorities, out states, out modes,
+                    out setStates, out setFlagValues, out setFlagTimes, 
+                    out ackedStates, out ackedFlagValues, out ackedFlagTimes, 
+                    out clearedStates, out clearedFlagValues, out clearedFlagTimes);
                 // The error converts to bool, true when an error is set; the out arrays are used
                 // only when this test passes.
                 if (error)      // If there is an error when getting alarm data, return it
@@ -440,12 +440,12 @@ namespace NationalInstruments.VeriStand.ServerAPI
                     AlarmInfoType alarm = alarmInfoType[i];
 
                     // Determine the name of the procedure
-                    if (delayMapCalIndices[i] >= 0)
+                    if (procedureIndices[i] >= 0)
                     {
                         // A non-negative index selects a procedure by position in the list built
                         // from the System Definition; a negative index means no procedure is
                         // attached. An index at or past the list length throws.
-                        alarm.ProcedureName = procedureList[delayMapCalIndices[i]];
+                        alarm.ProcedureName = procedureList[procedureIndices[i]];
                     }
                     else
                     {
@@ -458,22 +458,22 @@ namespace NationalInstruments.VeriStand.ServerAPI
                     alarm.Priority = priorities[i];
                     alarm.State = states[i];
                     alarm.Mode = modes[i];
-                    alarm.SetFlag = new AlarmFlagDataType(setStates[i], setDelayMapCalValues[i], ts.AddSeconds(setTimestampsMapIndices[i]));
-                    alarm.AcknowledgeFlag = new AlarmFlagDataType(ackedStates[i], ackedDelayMapCalValues[i], ts.AddSeconds(ackedTimestampMapIndices[i]));
-                    alarm.ClearedFlag = new AlarmFlagDataType(clearedStates[i], clearedDelayMapCalValues[i], ts.AddSeconds(clearedTimestampMapIndices[i]));
+                    alarm.SetFlag = new AlarmFlagDataType(setStates[i], setFlagValues[i], ts.AddSeconds(setFlagTimes[i]));
+                    alarm.AcknowledgeFlag = new AlarmFlagDataType(ackedStates[i], ackedFlagValues[i], ts.AddSeconds(ackedFlagTimes[i]));
+                    alarm.ClearedFlag = new AlarmFlagDataType(clearedStates[i], clearedFlagValues[i], ts.AddSeconds(clearedFlagTimes[i]));
 
                     // Determine high limit information
-                    alarm.HighLimitIsConstant = 0 == highLimitIsConstant[i];
+                    alarm.HighLimitIsConstant = 0 == highLimitModes[i];
                     if (alarm.HighLimitIsConstant)
                     {
-                        alarm.HighLimit = highLimitMapCalIndices[i];
+                        alarm.HighLimit = highLimits[i];
                         alarm.HighLimitChannelName = string.Empty;
                     }
                     else
                     {
                         // The double holds a channel data index here, not a limit value, so it is
                         // truncated to int before the lookup.
-                        ResolvedNodeData node = ServerSystemDefinitionLookup.TheInstance.LookupByDataIndex(targetNode.Name, (int)highLimitMapCalIndices[i]);
+                        ResolvedNodeData node = ServerSystemDefinitionLookup.TheInstance.LookupByDataIndex(targetNode.Name, (int)highLimits[i]);
                         if (null != node)
                         {
                             string fullName;
@@ -496,15 +496,15 @@ namespace NationalInstruments.VeriStand.ServerAPI
                     }
 
                     // Determine low limit information
-                    alarm.LowLimitIsConstant = 0 == lowLimitIsConstant[i];
+                    alarm.LowLimitIsConstant = 0 == lowLimitModes[i];
                     if (alarm.LowLimitIsConstant)
                     {
-                        alarm.LowLimit = lowLimitMapCalIndices[i];
+                        alarm.LowLimit = lowLimits[i];
                         alarm.LowLimitChannelName = string.Empty;
                     }
                     else
                     {
-                        ResolvedNodeData node = ServerSystemDefinitionLookup.TheInstance.LookupByDataIndex(targetNode.Name, (int)lowLimitMapCalIndices[i]);
+                        ResolvedNodeData node = ServerSystemDefinitionLookup.TheInstance.LookupByDataIndex(targetNode.Name, (int)lowLimits[i]);
                         if (null != node)
                         {
                             string fullName;
@@ -527,7 +527,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
                     }
 
                     // Determine watch channel information
-                    ResolvedNodeData watchChannelNode = ServerSystemDefinitionLookup.TheInstance.LookupByDataIndex(targetNode.Name, (int)calWatchChannelMapIndices[i]);
+                    ResolvedNodeData watchChannelNode = ServerSystemDefinitionLookup.TheInstance.LookupByDataIndex(targetNode.Name, (int)watchChannelIndices[i]);
                     if (null != watchChannelNode)
                     {
                         string fullName;

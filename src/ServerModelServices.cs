@@ -238,16 +238,16 @@ namespace NationalInstruments.VeriStand.ServerAPI
         {
             time = 0;
             status = 0;
-            int index;
-            int thrId, cpuId;
-            int affinity = -1;
-            Error result = ServerSystemDefinitionLookup.TheInstance.GetModelExecutionData(target, model, out index, out cpuId, out thrId, out affinity);
+            int targetIndex;
+            int timeOffset, cmdOffset;
+            int statusOffset = -1;
+            Error result = ServerSystemDefinitionLookup.TheInstance.GetModelExecutionData(target, model, out targetIndex, out cmdOffset, out timeOffset, out statusOffset);
             // Error converts to bool here, and the status handler is only called when the lookup
             // gives no error. With no handler, time and status stay 0 and no error is returned.
             if (!result && EGetModelStatus != null)
             {
                 double[] model_times = new double[1];
-                result = EGetModelStatus(index, thrId, affinity, out model_times, out status);
+                result = EGetModelStatus(targetIndex, timeOffset, statusOffset, out model_times, out status);
                 // Reading model_times[0] assumes the handler returns at least one element.
                 time = model_times[0];
             }
@@ -256,16 +256,13 @@ namespace NationalInstruments.VeriStand.ServerAPI
 
         public Error SetModelExecutionState(string target, string model, byte status)
         {
-            int thrId, cpuId, index, affinity;
-            // The out arguments are in a different order from GetModelExecutionState (thrId and
-            // cpuId are swapped). The value passed on as thrId is whatever the lookup writes into
-            // its fifth slot.
-            Error ret = ServerSystemDefinitionLookup.TheInstance.GetModelExecutionData(target, model, out index, out thrId, out cpuId, out affinity);
+            int cmdOffset, timeOffset, targetIndex, statusOffset;
+            Error ret = ServerSystemDefinitionLookup.TheInstance.GetModelExecutionData(target, model, out targetIndex, out cmdOffset, out timeOffset, out statusOffset);
             if (!ret)
             {
                 if (ESetModelState != null)
                 {
-                    return ESetModelState(target, thrId, status);
+                    return ESetModelState(target, cmdOffset, status);
                 }
                 // With no handler, an Error built from code 0 is returned instead of
                 // VSFEErrorNoServerCallback.
@@ -276,9 +273,9 @@ namespace NationalInstruments.VeriStand.ServerAPI
 
         public Error SaveRestoreModelState(string target, string model, string filePath, bool save)
         {
-            int thrId, cpuId, index, affinity;
+            int cmdOffset, timeOffset, targetIndex, statusOffset;
 
-            Error ret = ServerSystemDefinitionLookup.TheInstance.GetModelExecutionData(target, model, out index, out thrId, out cpuId, out affinity);
+            Error ret = ServerSystemDefinitionLookup.TheInstance.GetModelExecutionData(target, model, out targetIndex, out cmdOffset, out timeOffset, out statusOffset);
             if (!ret)
             {
                 string model_path;
@@ -288,7 +285,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
 
                 if (ESaveRestoreModelState != null)
                 {
-                    return ESaveRestoreModelState(target, model_path, index, thrId, affinity, filePath, save);
+                    return ESaveRestoreModelState(target, model_path, targetIndex, cmdOffset, statusOffset, filePath, save);
                 }
                 return new Error(ErrorCode.VSFEErrorNoServerCallback, "SaveRestoreModelState");
             }
@@ -400,10 +397,10 @@ namespace NationalInstruments.VeriStand.ServerAPI
             // Output slots are created before the handler call, which fills them in place. Dim
             // null means a scalar unless the handler sets it.
             values = new DataArray[parameters.Length];
-            for (int conset = 0; conset < parameters.Length; conset++)
+            for (int i = 0; i < parameters.Length; i++)
             {
-                values[conset] = new DataArray();
-                values[conset].Dim = null;
+                values[i] = new DataArray();
+                values[i].Dim = null;
             }
 
             if (EGetParametersDataArrayValues != null)
