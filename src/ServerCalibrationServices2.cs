@@ -117,7 +117,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
             }
             else
             {
-                return (Error)ErrorCode.CSCNotDeployed;
+                return ErrorCode.CSCNotDeployed;
             }
         }
 
@@ -129,7 +129,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
 
             if (null != EGetCalibration2)
             {
-                // Find the Target Index Name and channel File Name
+                // Find the Target Index Name and channel node path
                 ResolvedNodeData resolvedNodeData = ServerSystemDefinitionLookup.TheInstance.LookupNode(channelName);
                 if (null == resolvedNodeData || null == resolvedNodeData.ChannelMetaData)
                 {
@@ -138,17 +138,17 @@ namespace NationalInstruments.VeriStand.ServerAPI
 
                 // Channels that cannot be scaled have no calibration to read.
                 if (false == resolvedNodeData.ChannelMetaData.m_isScalable)
-                    return (Error)ErrorCode.ChannelNotScaled;
+                    return ErrorCode.ChannelNotScaled;
 
                 string indexName = resolvedNodeData.ChannelMetaData.m_targetIndexName;
-                string channelFile = resolvedNodeData.Node.NodePath;
+                string chanNodePath = resolvedNodeData.Node.NodePath;
 
                 // Forward the call to the deployed target
-                error = EGetCalibration2(indexName, channelFile, out coefficients);
+                error = EGetCalibration2(indexName, chanNodePath, out coefficients);
             }
             else
             {
-                return (Error)ErrorCode.CSCNotDeployed;
+                return ErrorCode.CSCNotDeployed;
             }
 
             return error;
@@ -160,7 +160,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
 
             if (null != ESetCalibration2)
             {
-                // Find the Target Index Name and channel File Name
+                // Find the Target Index Name and channel node path
                 ResolvedNodeData resolvedNodeData = ServerSystemDefinitionLookup.TheInstance.LookupNode(channelName);
                 if (null == resolvedNodeData || null == resolvedNodeData.ChannelMetaData)
                 {
@@ -168,13 +168,13 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 }
 
                 if (false == resolvedNodeData.ChannelMetaData.m_isScalable)
-                    return (Error)ErrorCode.ChannelNotScaled;
+                    return ErrorCode.ChannelNotScaled;
 
                 string indexName = resolvedNodeData.ChannelMetaData.m_targetIndexName;
-                string channelFile = resolvedNodeData.Node.NodePath;
+                string chanNodePath = resolvedNodeData.Node.NodePath;
 
                 // Forward the call to the deployed target
-                error = ESetCalibration2(indexName, channelFile, coefficients);
+                error = ESetCalibration2(indexName, chanNodePath, coefficients);
                 // Subscribers are notified only after the target accepts the change, so clients
                 // never see a calibration that failed.
                 if (error.IsError == false)
@@ -184,7 +184,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
             }
             else
             {
-                return (Error)ErrorCode.CSCNotDeployed;
+                return ErrorCode.CSCNotDeployed;
             }
 
             return error;
@@ -202,12 +202,12 @@ namespace NationalInstruments.VeriStand.ServerAPI
             {
                 // we have to check every target for their CalPro version before we can decide if we are using the new or legacy calPro
                 // if one target is using new CalPro then all others have to be new CalPro targets as well
-                string[] targetIndexNameNames = ServerSystemDefinitionLookup.TheInstance.ActiveTargetNames();
-                if (targetIndexNameNames.Length == 0)
-                    return (Error)ErrorCode.ConfigNotDeployed;
+                string[] targetNames = ServerSystemDefinitionLookup.TheInstance.ActiveTargetNames();
+                if (targetNames.Length == 0)
+                    return ErrorCode.ConfigNotDeployed;
 
                 // Forward the call to the deployed target
-                foreach (string indexName in targetIndexNameNames)
+                foreach (string indexName in targetNames)
                 {
                     // Errors from every target queried are merged with |=; the loop stops at the
                     // first target that is not legacy.
@@ -222,7 +222,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
             }
             else
             {
-                return (Error)ErrorCode.CSCNotDeployed;
+                return ErrorCode.CSCNotDeployed;
             }
 
             return error;

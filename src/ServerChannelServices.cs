@@ -120,9 +120,9 @@ namespace NationalInstruments.VeriStand.ServerAPI
             private int _colDims;
             private RegistrationAction _registerAction;
 
-            public QueueElement(int t, int index, int rowDims, int colDims, string channelName, Vs.IChannelServiceStatusCallback callback, RegistrationAction action)
+            public QueueElement(int targetIndex, int index, int rowDims, int colDims, string channelName, Vs.IChannelServiceStatusCallback callback, RegistrationAction action)
             {
-                Targetindx = t;
+                Targetindx = targetIndex;
                 _index = index;
                 _rowDims = rowDims;
                 _colDims = colDims;
@@ -339,7 +339,6 @@ namespace NationalInstruments.VeriStand.ServerAPI
                     }
                 }
 
-                // RefreshQueue is drained here, but nothing in these files adds to it.
                 while (RefreshQueue.Count != 0)
                 {
                     QueueElement qu = (QueueElement)RefreshQueue.Dequeue();
@@ -365,10 +364,10 @@ namespace NationalInstruments.VeriStand.ServerAPI
                         double* datapointer;
 
                         // the double* version needs Xplat magic, so create it unsafely
-                        UIntPtr ptr2 = new UIntPtr(data_address);
+                        UIntPtr addressPtr = new UIntPtr(data_address);
                         // data_address is a 32-bit address, so this treats it as a pointer in the
                         // current process; that only works with 32-bit addresses.
-                        datapointer = (double*)ptr2.ToPointer();
+                        datapointer = (double*)addressPtr.ToPointer();
 
                         try
                         {
@@ -412,7 +411,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
                                     // met a closed channel) removing this callback from all lists
                                     callbacksToDelete.Add(callback.Key);
 
-                                    List<int> targetIndicesToDelete = new List<int>();
+                                    List<int> offsetsToDelete = new List<int>();
                                     foreach (KeyValuePair<int, List<ChannelDetails>> kvp in ChannelMonitorList[targetindex])
                                     {
                                         List<ChannelDetails> channelDetailsToDelete = new List<ChannelDetails>();
@@ -439,13 +438,13 @@ namespace NationalInstruments.VeriStand.ServerAPI
                                             // than once.
                                             if (kvp.Value.Count == 0)
                                             {
-                                                targetIndicesToDelete.Add(kvp.Key);
+                                                offsetsToDelete.Add(kvp.Key);
                                             }
                                         }
                                     }
 
                                     // remove any id's that have zero channels
-                                    foreach (int index in targetIndicesToDelete)
+                                    foreach (int index in offsetsToDelete)
                                     {
                                         // After the target entry has been removed, a later index
                                         // makes the ChannelMonitorList[targetindex] lookup throw;
@@ -517,14 +516,14 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 }
                 else
                 {
-                    return (Error)ErrorCode.ChannelWriteOnly;
+                    return ErrorCode.ChannelWriteOnly;
                 }
 
                 return Error.NoError;
             }
             else
             {
-                return (Error)ErrorCode.ConfigNotDeployed;
+                return ErrorCode.ConfigNotDeployed;
             }
         }
 
@@ -570,14 +569,14 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 }
                 else
                 {
-                    return (Error)ErrorCode.ChannelWriteOnly;
+                    return ErrorCode.ChannelWriteOnly;
                 }
 
                 return Error.NoError;
             }
             else
             {
-                return (Error)ErrorCode.ConfigNotDeployed;
+                return ErrorCode.ConfigNotDeployed;
             }
         }
         #endregion IData Implementation

@@ -52,7 +52,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 }
                 else
                 {
-                    return (Error) ErrorCode.CSCNotDeployed;
+                    return ErrorCode.CSCNotDeployed;
                 }
             }
             else
@@ -79,7 +79,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
                 }
                 else
                 {
-                    return (Error)ErrorCode.CSCNotDeployed;
+                    return ErrorCode.CSCNotDeployed;
                 }
             }
             else

@@ -215,14 +215,14 @@ namespace NationalInstruments.VeriStand.ServerAPI
                     if (lookup_node.ChannelMetaData.m_isFaultable)
                     {
                         metaData = lookup_node.ChannelMetaData;
-                        string targetIndex = metaData.m_targetIndexName;
+                        string targetName = metaData.m_targetIndexName;
                         // A List keeps insertion order, so offsets and values stay paired when
                         // they are split into two arrays below.
-                        if (!updateValues.ContainsKey(targetIndex))
+                        if (!updateValues.ContainsKey(targetName))
                         {
-                            updateValues.Add(targetIndex, new System.Collections.Generic.List<Tuple<int, double>>());
+                            updateValues.Add(targetName, new System.Collections.Generic.List<Tuple<int, double>>());
                         }
-                        updateValues[targetIndex].Add(new Tuple<int, double>(metaData.m_faultOffset, values[i]));
+                        updateValues[targetName].Add(new Tuple<int, double>(metaData.m_faultOffset, values[i]));
                     }
                     else
                     {
@@ -277,14 +277,14 @@ namespace NationalInstruments.VeriStand.ServerAPI
                     if (lookup_node.ChannelMetaData.m_isFaultable)
                     {
                         ResolvedChannelMetaData metaData = lookup_node.ChannelMetaData;
-                        string targetIndex = metaData.m_targetIndexName;
+                        string targetName = metaData.m_targetIndexName;
                         int offset = metaData.m_faultOffset;
 
-                        if (!offsetsPerTarget.ContainsKey(targetIndex))
+                        if (!offsetsPerTarget.ContainsKey(targetName))
                         {
-                            offsetsPerTarget.Add(targetIndex, new System.Collections.Generic.List<int>());
+                            offsetsPerTarget.Add(targetName, new System.Collections.Generic.List<int>());
                         }
-                        offsetsPerTarget[targetIndex].Add(offset);
+                        offsetsPerTarget[targetName].Add(offset);
                     }
                     else
                     {

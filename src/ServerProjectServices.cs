@@ -89,7 +89,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
             }
             else
             {
-                return (Error)ErrorCode.CSCNotDeployed;
+                return ErrorCode.CSCNotDeployed;
             }
             return error;
         }

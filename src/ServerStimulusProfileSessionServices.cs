@@ -305,8 +305,8 @@ namespace NationalInstruments.VeriStand.ServerAPI
         /// <returns>Error code</returns>
         public Error StartService()
         {
-            // The service is registered globally under this fixed name. Clients locate it by that
-            // name.
+            // The service is registered at the server location under this fixed name. Clients
+            // locate it by that name.
             return RegisterService("StimulusProfileSessionServer", ServerServiceLocation.VeriStandServer);
         }
         
@@ -346,8 +346,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
 
             // A new GUID per deployment keeps session IDs unique across calls. This matters
             // because the ID is the key in _dataSessionTable.
-            var uid = Guid.NewGuid();
-            session_id = uid.ToString();
+            session_id = Guid.NewGuid().ToString();
 
             if (ECreateSessionDataCache != null)
             {

@@ -36,20 +36,20 @@ namespace NationalInstruments.VeriStand.ServerAPI
             Clear();
             foreach (string name in channelNames)
             {
-                var property = ServerSystemDefinitionLookup.TheInstance.LookupNode(name);
-                if (property != null && property.ChannelMetaData != null)
+                var channelNode = ServerSystemDefinitionLookup.TheInstance.LookupNode(name);
+                if (channelNode != null && channelNode.ChannelMetaData != null)
                 {
-                    List<NodeIndexPair> list;
-                    string target = property.ChannelMetaData.m_targetIndexName;
-                    if (!_channels.TryGetValue(target, out list))
+                    List<NodeIndexPair> targetChannels;
+                    string target = channelNode.ChannelMetaData.m_targetIndexName;
+                    if (!_channels.TryGetValue(target, out targetChannels))
                     {
-                        list = new List<NodeIndexPair>();
-                        _channels.Add(target, list);
+                        targetChannels = new List<NodeIndexPair>();
+                        _channels.Add(target, targetChannels);
                     }
 
                     // index counts every name, including skipped ones, so it always equals the
                     // position in channelNames.
-                    list.Add(new NodeIndexPair() { index = index, node = property });
+                    targetChannels.Add(new NodeIndexPair() { index = index, node = channelNode });
                 }
                 else
                 {

@@ -353,8 +353,8 @@ namespace NationalInstruments.VeriStand.ServerAPI.WaveformStreaming
             dtValues = new double[waveformPaths.Length];
             foreach (var targetName in targetsToWaveforms.Keys)
             {
-                var tempList = new double[0];
-                if ((error = EGetWaveformDtValues(targetsToWaveforms[targetName].ToArray(), out tempList)).IsError)
+                var targetDtValues = new double[0];
+                if ((error = EGetWaveformDtValues(targetsToWaveforms[targetName].ToArray(), out targetDtValues)).IsError)
                 {
                     return error;
                 }
@@ -363,7 +363,7 @@ namespace NationalInstruments.VeriStand.ServerAPI.WaveformStreaming
                 foreach(var currWFM in targetsToWaveforms[targetName])
                 {
                     int pathIndex = queryPositions[currWFM];
-                    dtValues[pathIndex] = tempList[i++];
+                    dtValues[pathIndex] = targetDtValues[i++];
                 }
 
             }

@@ -48,9 +48,9 @@ namespace NationalInstruments.VeriStand.ServerAPI.Implementation.Utility
                         {
                             channelNode = node.Node;
                         }
-                        var node2 = new Channel(channelNode);
-                        scaledUnits = node2.ScaleUnits;
-                        node2.GetValueTable(out valueTableNames, out valueTableValues);
+                        var channel = new Channel(channelNode);
+                        scaledUnits = channel.ScaleUnits;
+                        channel.GetValueTable(out valueTableNames, out valueTableValues);
                         dataOffset = node.ChannelMetaData.m_dataOffset;
                         targetIndex = node.ChannelMetaData.m_targetIndex;
 
