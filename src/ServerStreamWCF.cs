@@ -1,6 +1,7 @@
 using NationalInstruments.VeriStand.Contracts;
 using NationalInstruments.VeriStand.Internal;
 using NationalInstruments.VeriStand.Internal.HttpServiceLocator;
+using NationalInstruments.VeriStand.ServerAPI.Implementation.Utility;
 using System;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
@@ -53,7 +54,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
                     catch (CommunicationException ce)
                     {
                         bool shouldRetry = false;
-                        if (ce.InnerException is System.Net.Sockets.SocketException && ((System.Net.Sockets.SocketException)ce.InnerException).ErrorCode == 10013)
+                        if (ce.InnerException is System.Net.Sockets.SocketException && ((System.Net.Sockets.SocketException)ce.InnerException).ErrorCode == SocketErrorCodes.WSAEACCES)
                         {
                             // Permission denied, we are hitting a port that is being taken.
                             shouldRetry = (totalRetries < (maxRetries - 1));

@@ -5,6 +5,7 @@ using WCF = System.ServiceModel;
 using System.ServiceModel.Channels;
 using NationalInstruments.VeriStand.Contracts;
 using NationalInstruments.VeriStand.Internal.HttpServiceLocator;
+using NationalInstruments.VeriStand.ServerAPI.Implementation.Utility;
 
 namespace NationalInstruments.VeriStand.ServerAPI
 {
@@ -72,7 +73,7 @@ namespace NationalInstruments.VeriStand.ServerAPI
                         bool retry = false;
 
                         // On Linux the port might already be used (no SocketException on Windows; https://github.com/dotnet/corefx/issues/10373)
-                        if (ex.InnerException is System.Net.Sockets.SocketException && ((System.Net.Sockets.SocketException)ex.InnerException).ErrorCode == 10013)//WSAEACCES
+                        if (ex.InnerException is System.Net.Sockets.SocketException && ((System.Net.Sockets.SocketException)ex.InnerException).ErrorCode == SocketErrorCodes.WSAEACCES)
                         {
                             retry = retryCount < hostStartMaxRetries - 1;
                         }

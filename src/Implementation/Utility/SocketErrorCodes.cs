@@ -10,6 +10,6 @@ namespace NationalInstruments.VeriStand.ServerAPI.Implementation.Utility
         /// port without a deployed system that specified the port, or trying to open a port &lt; 1024
         /// without administrator privilege.
         /// </summary>
-        public const int WSAACCESS = 10013;
+        public const int WSAEACCES = 10013;
     }
 }
