@@ -202,7 +202,14 @@ namespace NationalInstruments.VeriStand.Contracts
         public long MaxReceivedMessageSize { get; set; } = 64 * 1024 * 1024;
 
         /// <summary>Gets the XML reader limits.</summary>
-        public ReaderQuotasConfiguration ReaderQuotas { get; private set; } = new ReaderQuotasConfiguration();
+        public XmlDictionaryReaderQuotas ReaderQuotas { get; private set; } = new XmlDictionaryReaderQuotas
+        {
+            MaxArrayLength = int.MaxValue,
+            MaxStringContentLength = int.MaxValue,
+            MaxBytesPerRead = int.MaxValue,
+            MaxDepth = 128,
+            MaxNameTableCharCount = int.MaxValue,
+        };
 
         /// <summary>Gets or sets the most objects one message may hold.</summary>
         public int MaxItemsInObjectGraph { get; set; } = int.MaxValue;
@@ -219,54 +226,9 @@ namespace NationalInstruments.VeriStand.Contracts
         public BindingConfiguration Clone()
         {
             var copy = (BindingConfiguration)MemberwiseClone();
-            copy.ReaderQuotas = ReaderQuotas.Clone();
+            copy.ReaderQuotas = new XmlDictionaryReaderQuotas();
+            ReaderQuotas.CopyTo(copy.ReaderQuotas);
             return copy;
-        }
-    }
-
-    /// <summary>
-    /// XML reader limits of a binding, large enough for big arrays.
-    /// </summary>
-    public class ReaderQuotasConfiguration
-    {
-        /// <summary>Gets or sets the longest array.</summary>
-        public int MaxArrayLength { get; set; } = int.MaxValue;
-
-        /// <summary>Gets or sets the longest string.</summary>
-        public int MaxStringContentLength { get; set; } = int.MaxValue;
-
-        /// <summary>Gets or sets the most bytes per read.</summary>
-        public int MaxBytesPerRead { get; set; } = int.MaxValue;
-
-        /// <summary>Gets or sets the deepest nesting.</summary>
-        public int MaxDepth { get; set; } = 128;
-
-        /// <summary>Gets or sets the most characters in the name table.</summary>
-        public int MaxNameTableCharCount { get; set; } = int.MaxValue;
-
-        /// <summary>
-        /// Applies these limits to a binding's quotas.
-        /// </summary>
-        public void CopyTo(XmlDictionaryReaderQuotas quotas)
-        {
-            if (quotas == null)
-            {
-                throw new ArgumentNullException(nameof(quotas));
-            }
-
-            quotas.MaxArrayLength = MaxArrayLength;
-            quotas.MaxStringContentLength = MaxStringContentLength;
-            quotas.MaxBytesPerRead = MaxBytesPerRead;
-            quotas.MaxDepth = MaxDepth;
-            quotas.MaxNameTableCharCount = MaxNameTableCharCount;
-        }
-
-        /// <summary>
-        /// Returns an independent copy.
-        /// </summary>
-        public ReaderQuotasConfiguration Clone()
-        {
-            return (ReaderQuotasConfiguration)MemberwiseClone();
         }
     }
 }
