@@ -168,9 +168,9 @@ namespace ServerAPI.Tests
                 Assert.Equal("trigger Overheat 150 5 Targets/Controller/Alarms/Overheat Temperature above its limit", pushes.Next("trigger"));
                 Assert.Equal("change Overheat Set 2 False", pushes.Next("change"));
                 Assert.False(alarms.GetAlarmsStatus(Target, out bool high, out bool medium, out bool low, out string highName, out string _, out string _).IsError);
-                Assert.False(alarms.GetAlarmsStatus(out bool high2, out bool _, out bool _, out string highName2, out string _, out string _).IsError);
+                Assert.False(alarms.GetAlarmsStatus(out bool defaultHigh, out bool _, out bool _, out string defaultHighName, out string _, out string _).IsError);
                 Assert.Equal((true, false, false, "Overheat"), (high, medium, low, highName));
-                Assert.Equal((true, "Overheat"), (high2, highName2));
+                Assert.Equal((true, "Overheat"), (defaultHigh, defaultHighName));
 
                 Assert.False(alarms.SetAlarmsAcknowledgementStatus(Target, new[] { "Overheat" }, AcknowledgementStatus.Acknowledged).IsError);
                 Assert.Equal("change Overheat Acknowledge 2 True", pushes.Next("change"));

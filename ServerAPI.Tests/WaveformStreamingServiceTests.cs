@@ -88,7 +88,7 @@ namespace ServerAPI.Tests
 
         private static double Expected(ulong k, double dt, bool imaginary = false)
         {
-            double phase = 2 * Math.PI * 5 * k * dt;
+            double phase = 2 * Math.PI * Gateway.WaveformEngine.Frequency * k * dt;
             return imaginary ? Math.Sin(phase) : Math.Cos(phase);
         }
 
